@@ -355,3 +355,5 @@ internal static class ChestAccess
     PreparedChests = null;
   }
 }
+
+internal enum ChestAccessStatus { Pending = 0, Granted, InUse, Unavailable, Synchronizing }

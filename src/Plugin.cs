@@ -222,7 +222,7 @@ public sealed class Plugin : BaseUnityPlugin
         EquipmentUpgrades.Restore();
         Config.SettingChanged -= OnConfigSettingChanged;
         ClearPortalPins();
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
         Instance = null;
     }
 
