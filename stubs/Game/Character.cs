@@ -36,8 +36,8 @@ public partial class Character : MonoBehaviour
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         m_messages.Add(msg);
-        if (type == MessageHud.MessageType.Center && MessageHud.instance != null && MessageHud.instance.m_messageCenterText != null)
-            MessageHud.instance.m_messageCenterText.text = msg;
+        if (MessageHud.instance != null)
+            MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
 
     public void Damage(HitData hit)
