@@ -69,7 +69,7 @@ internal static class TimeDisplays
         Reset();
         var object_ = new GameObject("quadeto_WorldTime", typeof(RectTransform), typeof(TextMeshProUGUI));
         object_.transform.SetParent(hud.m_rootObject.transform, false);
-        var text = object_.GetComponent<TextMeshProUGUI>();
+        var text = _label = object_.GetComponent<TextMeshProUGUI>();
         text.font = hud.m_hoverName.font;
         text.fontSize = 20; text.color = Color.white; text.raycastTarget = false;
         text.alignment = TextAlignmentOptions.Center;
@@ -79,6 +79,5 @@ internal static class TimeDisplays
         rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 1f);
         rect.anchoredPosition = new Vector2(0f, -10f);
         rect.sizeDelta = new Vector2(260f, 30f);
-        _label = text;
     }
 }

@@ -112,7 +112,7 @@ public partial class ConfigFile
 
     internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
     {
-        SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
         if (SaveOnConfigSet) Save();
+        SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
     }
 }

@@ -165,11 +165,11 @@ public partial class ParticleMist : MonoBehaviour
     void Update()
     {
         ParticleSystem ps = GetComponent<ParticleSystem>();
-        if (ps != null && m_biome == Heightmap.Biome.Mistlands) ps.particleCount += 10;
+        if (ps != null) ps.particleCount += 10;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool IsInMist(Vector3 p0) => instance != null && instance.m_biome == Heightmap.Biome.Mistlands;
+    public static bool IsInMist(Vector3 p0) => instance != null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsMistBlocked(Vector3 p0, Vector3 p1) => IsInMist(p0) || IsInMist(p1);
