@@ -60,6 +60,7 @@ public partial class ItemDrop : MonoBehaviour
         public partial class SharedData
         {
             public string m_name = "";
+            public float m_useDurabilityDrain = 1f;
             public ItemType m_itemType = ItemType.Material;
             public Sprite[] m_icons = new Sprite[0];
             public float m_weight = 1f;

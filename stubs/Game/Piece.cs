@@ -6,6 +6,7 @@ using UnityEngine;
 
 public partial class Piece : MonoBehaviour
 {
+    public int m_comfort;
     static readonly List<Piece> s_allPieces = new();
     static readonly FieldInfo s_ghostField = typeof(Player).GetField("m_placementGhost", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
     public string m_name = "";
