@@ -222,7 +222,7 @@ public sealed class Plugin : BaseUnityPlugin
         EquipmentUpgrades.Restore();
         Config.SettingChanged -= OnConfigSettingChanged;
         ClearPortalPins();
-        _harmony?.UnpatchAll(_harmony.Id);
+        _harmony?.UnpatchSelf();
         Instance = null;
     }
 

@@ -73,7 +73,7 @@ public static partial class EngineHost
             b.m_awoken = true;
             CallLogged(b, "Awake");
         }
-        if (b.m_enabled && !b.m_destroyed && b.gameObject.activeInHierarchy) CallLogged(b, "OnEnable");
+        if (b.m_behaviourEnabled && !b.m_destroyed && b.gameObject.activeInHierarchy) CallLogged(b, "OnEnable");
     }
 
     internal static void ActivationChanged(GameObject root, bool nowActive)
@@ -82,7 +82,7 @@ public static partial class EngineHost
             foreach (Behaviour b in g.m_components.OfType<Behaviour>().ToArray())
             {
                 if (nowActive) Wake(b);
-                else if (b.m_awoken && b.m_enabled)
+                else if (b.m_awoken && b.m_behaviourEnabled)
                 {
                     if (b is MonoBehaviour mb) mb.StopAllCoroutines();
                     CallLogged(b, "OnDisable");
@@ -117,7 +117,7 @@ public static partial class EngineHost
         if (c is Behaviour b)
         {
             if (b is MonoBehaviour mb) { mb.StopAllCoroutines(); mb.CancelInvoke(); }
-            if (active && b.m_awoken && b.m_enabled) CallLogged(b, "OnDisable");
+            if (active && b.m_awoken && b.m_behaviourEnabled) CallLogged(b, "OnDisable");
             if (b.m_awoken) CallLogged(b, "OnDestroy");
         }
         c.m_destroyed = true;
@@ -164,7 +164,7 @@ public static partial class EngineHost
     public static void Frames(int n, float dt = 0.02f) { for (int i = 0; i < n; i++) Frame(dt); }
 
     static MonoBehaviour[] Behaviours() => s_live.ToArray().Where(g => g.activeInHierarchy).SelectMany(g => g.m_components.OfType<MonoBehaviour>()).ToArray();
-    static bool Runs(MonoBehaviour b) => !b.m_destroyed && b.m_enabled && b.gameObject.activeInHierarchy;
+    static bool Runs(MonoBehaviour b) => !b.m_destroyed && b.m_behaviourEnabled && b.gameObject.activeInHierarchy;
 
     internal static void Step(Coroutine c)
     {

@@ -186,14 +186,14 @@ public partial class Component : Object
 
 public partial class Behaviour : Component
 {
-    internal bool m_enabled = true, m_awoken, m_started;
+    internal bool m_behaviourEnabled = true, m_awoken, m_started;
     public bool enabled
     {
-        get => m_enabled;
+        get => m_behaviourEnabled;
         set
         {
-            if (m_enabled == value) return;
-            m_enabled = value;
+            if (m_behaviourEnabled == value) return;
+            m_behaviourEnabled = value;
             if (m_awoken && gameObject != null && gameObject.activeInHierarchy)
             {
                 if (value) EngineHost.Call(this, "OnEnable");
@@ -201,7 +201,7 @@ public partial class Behaviour : Component
             }
         }
     }
-    public bool isActiveAndEnabled => m_enabled && gameObject != null && gameObject.activeInHierarchy;
+    public bool isActiveAndEnabled => m_behaviourEnabled && gameObject != null && gameObject.activeInHierarchy;
 }
 
 public partial class Coroutine
