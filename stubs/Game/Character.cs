@@ -39,12 +39,6 @@ public partial class Character : MonoBehaviour
         if (MessageHud.instance != null)
             MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
-
-    public void Damage(HitData hit)
-    {
-        m_health -= hit.m_damage.GetTotalDamage();
-        if (m_health <= 0f) m_dead = true;
-    }
 }
 
 public partial class Humanoid : Character
@@ -85,14 +79,10 @@ public partial class HitData
     }
 
     public DamageTypes m_damage;
-    public Vector3 m_point;
-    public Vector3 m_dir;
     public int m_toolTier;
     public Character m_attacker;
 
     public Character GetAttacker() => m_attacker;
-
-    public void SetAttacker(Character attacker) => m_attacker = attacker;
 }
 
 public partial class Skills

@@ -46,7 +46,6 @@ public partial class Container : MonoBehaviour
     }
 
     public void StackAll() => Request("RPC_RequestStack");
-    public void TakeAll() => Request("RPC_RequestTakeAll");
 
     void Request(string method) => m_nview.InvokeRPC(method, Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0L);
 

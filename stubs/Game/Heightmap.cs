@@ -120,14 +120,6 @@ public partial class Heightmap : MonoBehaviour
             p.m_cultivated = true;
         }
     }
-
-    public void SetBiome(Vector3 center, float radius, Biome biome)
-    {
-        foreach (Point p in Points(center, radius))
-        {
-            p.m_biome = biome;
-        }
-    }
 }
 
 public partial class TerrainOp : MonoBehaviour

@@ -28,7 +28,6 @@ public partial class Inventory
     public int GetHeight() => m_height;
     public void SetHeight(int height) => m_height = height;
     public List<ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => FindEmptySlot().x >= 0;
     public bool ContainsItem(ItemData item) => m_inventory.Contains(item);
@@ -37,13 +36,6 @@ public partial class Inventory
 
     public ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
         m_inventory.Find(i => (isPrefabName ? (i.m_dropPrefab ? i.m_dropPrefab.name : null) : i.m_shared.m_name) == name && (quality < 0 || i.m_quality == quality));
-
-    public float GetTotalWeight()
-    {
-        float w = 0f;
-        foreach (ItemData i in m_inventory) w += i.GetWeight();
-        return w;
-    }
 
     static bool Matches(ItemData i, string name, int quality, bool worldLevel) =>
         i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality) && (!worldLevel || i.m_worldLevel >= Game.m_worldLevel);
@@ -69,14 +61,6 @@ public partial class Inventory
     }
 
     static int MaxStack(ItemData item) => Math.Max(1, item.m_shared.m_maxStackSize);
-
-    public bool CanAddItem(ItemData item, int stack = -1)
-    {
-        int room = GetEmptySlots() * MaxStack(item);
-        foreach (ItemData i in m_inventory)
-            if (i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality) room += Math.Max(0, MaxStack(i) - i.m_stack);
-        return room >= (stack < 0 ? item.m_stack : stack);
-    }
 
     public bool AddItem(ItemData item)
     {

@@ -96,11 +96,6 @@ public partial class InventoryGui : MonoBehaviour
         if (m_currentContainer) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), player, m_dragItem);
     }
 
-    public void OnCraftPressed()
-    {
-        if (m_craftRecipe != null) m_craftTimer = 0f;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCraftCancelPressed() => m_craftTimer = -1f;
 

@@ -55,8 +55,6 @@ public partial class ItemDrop : MonoBehaviour
 
         public bool IsEquipable() => m_shared.m_itemType is >= ItemType.OneHandedWeapon and <= ItemType.Ammo;
 
-        public float GetWeight() => m_shared.m_weight * m_stack;
-
         public partial class SharedData
         {
             public string m_name = "";
@@ -68,11 +66,9 @@ public partial class ItemDrop : MonoBehaviour
             public int m_maxQuality = 1;
             public bool m_teleportable = true;
             public bool m_useDurability;
-            public float m_maxDurability = 100f;
             public float m_food;
             public float m_foodStamina;
             public float m_foodBurnTime;
-            public float m_foodRegen;
             public Skills.SkillType m_skillType;
             public StatusEffect m_consumeStatusEffect;
             public PieceTable m_buildPieces;

@@ -25,8 +25,6 @@ public partial class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => m_items.Find(g => g && g.name == name);
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.Find(r => r.m_item && r.m_item.m_itemData.m_shared == item.m_shared);
 }
 
 public partial class Recipe

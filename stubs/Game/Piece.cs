@@ -1,6 +1,5 @@
 // Stand-in of the game's Piece, PieceTable, CraftingStation, StationExtension, CircleProjector and EffectList (plain, written from the plug-in's calls; not the game's code).
 using System.Collections.Generic;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -8,7 +7,6 @@ public partial class Piece : MonoBehaviour
 {
     public int m_comfort;
     static readonly List<Piece> s_allPieces = new();
-    static readonly FieldInfo s_ghostField = typeof(Player).GetField("m_placementGhost", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
@@ -32,9 +30,8 @@ public partial class Piece : MonoBehaviour
 
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
     {
-        GameObject ghost = Player.m_localPlayer ? s_ghostField?.GetValue(Player.m_localPlayer) as GameObject : null;
         foreach (Piece piece in s_allPieces)
-            if (piece && piece.gameObject.activeInHierarchy && piece.gameObject != ghost && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
+            if (piece && piece.gameObject.activeInHierarchy && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
     }
 
     public void GetSnapPoints(List<Transform> points)

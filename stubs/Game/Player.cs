@@ -48,7 +48,6 @@ public partial class Player : Humanoid
     public Bed m_currentBed;
     public CraftingStation m_currentStation;
     public bool m_teleporting;
-    public readonly Skills m_skills = new();
     List<Food> m_foods = new();
     bool m_inBed;
     GameObject m_placementGhost;
@@ -96,8 +95,6 @@ public partial class Player : Humanoid
     }
 
     public long GetPlayerID() => m_playerID;
-
-    public Skills GetSkills() => m_skills;
 
     public List<Food> GetFoods() => m_foods;
 

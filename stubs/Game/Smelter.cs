@@ -12,7 +12,7 @@ public partial class Windmill : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetPowerOutput()
     {
-        return Mathf.Clamp01(EnvMan.instance != null ? EnvMan.instance.m_windIntensity : 0f);
+        return Mathf.Clamp01(EnvMan.instance != null ? EnvMan.instance.GetWindIntensity() : 0f);
     }
 }
 

@@ -106,8 +106,6 @@ public partial class Localization
 
     public string GetSelectedLanguage() => m_language;
 
-    public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
-
     public string Localize(string text) =>
         text == null ? null : Regex.Replace(text, @"\$([A-Za-z0-9_]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string v) ? v : m.Value);
 }

@@ -112,8 +112,6 @@ public partial class ZoneSystem : MonoBehaviour
     }
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
-
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
 }
 
 public partial class DLCMan

@@ -32,7 +32,6 @@ public partial class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.GetOwner() == ZNet.GetUID();
     public ZDO GetZDO() => m_zdo;
-    public void ClaimOwnership() => m_zdo?.SetOwner(ZNet.GetUID());
 
     public void Register(string name, Action<long> f) => m_functions[name] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (s, p) => f(s, p.Read<T>());

@@ -30,7 +30,6 @@ public partial class ZPackage
 
     public int Size() => (int)m_stream.Length;
     public byte[] GetArray() => m_stream.ToArray();
-    public int GetPos() => m_readPos;
     public void SetPos(int pos) => m_readPos = pos;
 
     public void Write(int v) => W.Write(v);

@@ -1,7 +1,6 @@
 // Stand-in of TextMeshPro's text and input field components (hold their values and run their listeners; no rendering; not TextMeshPro's code).
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro;
@@ -32,36 +31,22 @@ public partial class TMP_Text : MaskableGraphic
     public bool richText { get; set; } = true;
     public TextOverflowModes overflowMode { get; set; }
     public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-    public bool enableWordWrapping { get => textWrappingMode != TextWrappingModes.NoWrap; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
-    public void SetText(string sourceText) => text = sourceText;
 }
 
 public partial class TextMeshProUGUI : TMP_Text { }
-public partial class TextMeshPro : TMP_Text { }
 
-public partial class TMP_InputField : Selectable, ISubmitHandler
+public partial class TMP_InputField : Selectable
 {
     public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-    public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
     public partial class OnChangeEvent : UnityEvent<string> { }
-    public partial class SubmitEvent : UnityEvent<string> { }
-    public partial class SelectionEvent : UnityEvent<string> { }
 
     public OnChangeEvent onValueChanged { get; set; } = new();
-    public SubmitEvent onSubmit { get; set; } = new();
-    public SubmitEvent onEndEdit { get; set; } = new();
-    public SelectionEvent onSelect { get; set; } = new();
-    public SelectionEvent onDeselect { get; set; } = new();
     public RectTransform textViewport { get; set; }
     public TMP_Text textComponent { get; set; }
     public Graphic placeholder { get; set; }
     public LineType lineType { get; set; }
-    public ContentType contentType { get; set; }
     public int characterLimit { get; set; }
-    public bool readOnly { get; set; }
     public bool isFocused { get; private set; }
-    public TMP_FontAsset fontAsset { get; set; }
-    public float pointSize { get; set; }
 
     string m_text = "";
     public string text
@@ -81,18 +66,6 @@ public partial class TMP_InputField : Selectable, ISubmitHandler
         m_text = input ?? "";
         if (textComponent != null) textComponent.text = m_text;
     }
-    public void ActivateInputField() { if (!isFocused) { isFocused = true; onSelect.Invoke(m_text); } }
-    public void DeactivateInputField(bool clearSelection = false)
-    {
-        if (!isFocused) return;
-        isFocused = false;
-        onEndEdit.Invoke(m_text);
-        onDeselect.Invoke(m_text);
-    }
-    public virtual void OnSubmit(BaseEventData eventData)
-    {
-        if (!IsActive() || !IsInteractable()) return;
-        onSubmit.Invoke(m_text);
-        DeactivateInputField();
-    }
+    public void ActivateInputField() => isFocused = true;
+    public void DeactivateInputField(bool clearSelection = false) => isFocused = false;
 }

@@ -7,33 +7,10 @@ namespace UnityEngine;
 
 public partial class ScriptableObject : Object { }
 public partial class Sprite : Object { }
-public partial class Texture : Object { }
-public partial class Texture2D : Texture { }
-public partial class Font : Object { }
-public partial class Shader : Object { }
+public enum CursorLockMode { None, Locked }
 public partial class Material : Object
 {
     public Color color { get; set; } = Color.white;
-}
-public partial class Mesh : Object { }
-
-public enum CursorLockMode { None, Locked, Confined }
-public static partial class Cursor
-{
-    public static CursorLockMode lockState { get; set; }
-    public static bool visible { get; set; } = true;
-}
-public static partial class Screen
-{
-    public static int width { get; set; } = 1920;
-    public static int height { get; set; } = 1080;
-}
-
-public partial class Renderer : Component
-{
-    public bool enabled { get; set; } = true;
-    public Material material { get; set; }
-    public Material sharedMaterial { get => material; set => material = value; }
 }
 
 public partial class Collider : Component
@@ -54,8 +31,6 @@ public partial class Collider : Component
         return new Vector3(Mathf.Clamp(p.x, c.x - e.x, c.x + e.x), Mathf.Clamp(p.y, c.y - e.y, c.y + e.y), Mathf.Clamp(p.z, c.z - e.z, c.z + e.z));
     }
     static Vector3 Abs(Vector3 v) => new(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
-    public Vector3 ClosestPoint(Vector3 position) => Closest(position);
-    public Bounds bounds => new(Center, Vector3.Scale(Extent, Abs(transform.lossyScale)) * 2f);
 
     internal float? Hit(Vector3 o, Vector3 d)
     {
@@ -98,17 +73,7 @@ public partial class BoxCollider : Collider
     public Vector3 size { get; set; } = Vector3.one;
     internal override Vector3 Extent => size * 0.5f;
 }
-public partial class MeshCollider : Collider { }
 
-public partial struct Bounds
-{
-    public Vector3 center, size;
-    public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-    public Vector3 extents => size * 0.5f;
-    public Vector3 min => center - extents;
-    public Vector3 max => center + extents;
-    public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-}
 
 public partial struct RaycastHit
 {
@@ -128,7 +93,6 @@ public partial struct LayerMask
     public static implicit operator int(LayerMask m) => m.value;
     public static implicit operator LayerMask(int v) => new() { value = v };
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_layers, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < s_layers.Length ? s_layers[layer] : "";
     public static int GetMask(params string[] layerNames)
     {
         int m = 0;
@@ -177,21 +141,8 @@ public static partial class Physics
     }
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
         Raycast(origin, direction, out _, maxDistance, layerMask);
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
-        Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
 }
 
-public partial struct Ray
-{
-    public Vector3 origin, direction;
-    public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-    public Vector3 GetPoint(float distance) => origin + direction * distance;
-}
-
-public partial class Camera : Behaviour
-{
-    public static Camera main => Object.FindObjectOfType<Camera>();
-}
 
 public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 public partial class Canvas : Behaviour
@@ -199,42 +150,23 @@ public partial class Canvas : Behaviour
     public RenderMode renderMode { get; set; }
     public bool overrideSorting { get; set; }
     public int sortingOrder { get; set; }
-    public float scaleFactor { get; set; } = 1f;
-    public Camera worldCamera { get; set; }
 }
 public partial class CanvasGroup : Behaviour
 {
     public float alpha { get; set; } = 1f;
     public bool blocksRaycasts { get; set; } = true;
     public bool interactable { get; set; } = true;
-    public bool ignoreParentGroups { get; set; }
 }
 
-public partial class AudioSource : Behaviour
-{
-    public AudioClip clip { get; set; }
-    public float volume { get; set; } = 1f;
-    public bool loop { get; set; }
-    public bool isPlaying { get; private set; }
-    public void Play() => isPlaying = true;
-    public void Stop() => isPlaying = false;
-}
-public partial class AudioClip : Object { }
+public partial class AudioSource : Behaviour { }
 
 public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 public partial class ParticleSystem : Component
 {
-    public bool isPlaying { get; private set; } = true;
-    public bool isEmitting { get; private set; } = true;
     public int particleCount { get; set; } = 10;
-    public void Play(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) { p.isPlaying = p.isEmitting = true; } }
     public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
     {
-        foreach (ParticleSystem p in Systems(withChildren))
-        {
-            p.isEmitting = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.particleCount = 0; p.isPlaying = false; }
-        }
+        if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) Clear(withChildren);
     }
     public void Clear(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) p.particleCount = 0; }
     ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
@@ -242,5 +174,4 @@ public partial class ParticleSystem : Component
 public partial class ParticleSystemForceField : Behaviour
 {
     public float endRange { get; set; } = 5f;
-    public float startRange { get; set; }
 }

@@ -116,7 +116,7 @@ public static partial class EngineHost
     {
         if (c is Behaviour b)
         {
-            if (b is MonoBehaviour mb) { mb.StopAllCoroutines(); mb.CancelInvoke(); }
+            if (b is MonoBehaviour mb) mb.StopAllCoroutines();
             if (active && b.m_awoken && b.m_behaviourEnabled) CallLogged(b, "OnDisable");
             if (b.m_awoken) CallLogged(b, "OnDestroy");
         }
@@ -137,23 +137,11 @@ public static partial class EngineHost
                     b.m_started = true;
                     if (CallLogged(b, "Start") is IEnumerator e) b.StartCoroutine(e);
                 }
-            foreach (MonoBehaviour b in all) if (Runs(b)) CallLogged(b, "FixedUpdate");
             foreach (MonoBehaviour b in all) if (Runs(b)) CallLogged(b, "Update");
             foreach (MonoBehaviour b in all)
                 if (Runs(b))
-                {
-                    foreach (var inv in b.m_invokes.ToArray())
-                    {
-                        if (inv.at > Time.time || !b.m_invokes.Remove(inv)) continue;
-                        if (inv.repeat >= 0f) b.m_invokes.Add((inv.method, inv.at + Math.Max(inv.repeat, 1e-4f), inv.repeat));
-                        CallLogged(b, inv.method);
-                    }
-                    foreach (Coroutine c in b.m_coroutines.ToArray()) if (!(c.m_wait is WaitForEndOfFrame)) Step(c);
-                }
+                    foreach (Coroutine c in b.m_coroutines.ToArray()) Step(c);
             foreach (MonoBehaviour b in all) if (Runs(b)) CallLogged(b, "LateUpdate");
-            foreach (MonoBehaviour b in all)
-                if (Runs(b))
-                    foreach (Coroutine c in b.m_coroutines.ToArray()) if (c.m_wait is WaitForEndOfFrame) Step(c);
         }
         finally { InFrame = false; }
         foreach (var d in s_destroyQueue.ToArray())
@@ -169,14 +157,6 @@ public static partial class EngineHost
     internal static void Step(Coroutine c)
     {
         if (c.m_done) return;
-        switch (c.m_wait)
-        {
-            case WaitForSeconds w when Time.time < w.m_seconds: return;
-            case WaitForSecondsRealtime w when Time.realtimeSinceStartup < w.m_seconds: return;
-            case Coroutine other when !other.m_done: return;
-            case CustomYieldInstruction y when y.keepWaiting: return;
-        }
-        c.m_wait = null;
         while (c.m_stack.Count > 0)
         {
             IEnumerator e = c.m_stack.Peek();
@@ -184,11 +164,7 @@ public static partial class EngineHost
             try { more = e.MoveNext(); }
             catch (Exception ex) { Debug.LogException(ex); more = false; c.m_stack.Clear(); }
             if (!more) { if (c.m_stack.Count > 0) c.m_stack.Pop(); continue; }
-            object y = e.Current;
-            if (y is IEnumerator nested) { c.m_stack.Push(nested); continue; }
-            if (y is WaitForSeconds ws) y = new WaitForSeconds(Time.time + ws.m_seconds);
-            else if (y is WaitForSecondsRealtime wr) y = new WaitForSecondsRealtime(Time.realtimeSinceStartup + wr.m_seconds);
-            c.m_wait = y;
+            if (e.Current is IEnumerator nested) { c.m_stack.Push(nested); continue; }
             return;
         }
         c.m_done = true;
@@ -252,7 +228,7 @@ public static partial class EngineHost
             n.m_destroyed = false;
             n.m_pendingDestroy = false;
             if (n is Behaviour b) { b.m_awoken = false; b.m_started = false; }
-            if (n is MonoBehaviour mb) { mb.m_coroutines = new(); mb.m_invokes = new(); }
+            if (n is MonoBehaviour mb) mb.m_coroutines = new();
             map[c] = n;
             go.m_components.Add(n);
         }

@@ -45,7 +45,6 @@ public partial class Object
     }
     public static void DestroyImmediate(Object obj) { if (Alive(obj)) EngineHost.DestroyNow(obj); }
     public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
-    public static void DontDestroyOnLoad(Object target) { }
 
     public static T Instantiate<T>(T original) where T : Object => (T)EngineHost.Clone(original, null, false, null, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)EngineHost.Clone(original, parent, false, null, null);
@@ -208,43 +207,13 @@ public partial class Coroutine
 {
     internal readonly Stack<IEnumerator> m_stack = new();
     internal MonoBehaviour m_owner;
-    internal object m_wait;
     internal bool m_done;
 }
 
-public partial class YieldInstruction { }
-public partial class WaitForSeconds : YieldInstruction
-{
-    internal float m_seconds;
-    public WaitForSeconds(float seconds) { m_seconds = seconds; }
-}
-public partial class WaitForSecondsRealtime : YieldInstruction
-{
-    internal float m_seconds;
-    public WaitForSecondsRealtime(float time) { m_seconds = time; }
-}
-public partial class WaitForEndOfFrame : YieldInstruction { }
-public abstract partial class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public void Reset() { }
-}
-public sealed partial class WaitUntil(Func<bool> predicate) : CustomYieldInstruction
-{
-    public override bool keepWaiting => !predicate();
-}
-public sealed partial class WaitWhile(Func<bool> predicate) : CustomYieldInstruction
-{
-    public override bool keepWaiting => predicate();
-}
-public partial class WaitForFixedUpdate : YieldInstruction { }
 
 public partial class MonoBehaviour : Behaviour
 {
     internal List<Coroutine> m_coroutines = new();
-    internal List<(string method, float at, float repeat)> m_invokes = new();
 
     public Coroutine StartCoroutine(IEnumerator routine)
     {
@@ -254,19 +223,6 @@ public partial class MonoBehaviour : Behaviour
         EngineHost.Step(c);
         return c;
     }
-    public Coroutine StartCoroutine(string methodName) => StartCoroutine((IEnumerator)EngineHost.Call(this, methodName));
     public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.m_done = true; m_coroutines.Remove(routine); } }
-    public void StopCoroutine(IEnumerator routine)
-    {
-        foreach (Coroutine c in m_coroutines.ToArray())
-            if (c.m_stack.Contains(routine)) StopCoroutine(c);
-    }
     public void StopAllCoroutines() { foreach (Coroutine c in m_coroutines.ToArray()) StopCoroutine(c); }
-
-    public void Invoke(string methodName, float time) => m_invokes.Add((methodName, Time.time + time, -1f));
-    public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes.Add((methodName, Time.time + time, repeatRate));
-    public void CancelInvoke() => m_invokes.Clear();
-    public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
-    public bool IsInvoking(string methodName) => m_invokes.Any(i => i.method == methodName);
-    public static void print(object message) => Debug.Log(message);
 }

@@ -1,4 +1,4 @@
-// Stand-in of Unity's Time, Input, KeyCode, Debug and Application (host-driven state; not Unity's code).
+// Stand-in of Unity's Time, Input, KeyCode and Debug (host-driven state; not Unity's code).
 using System;
 using System.Collections.Generic;
 
@@ -11,45 +11,33 @@ public static partial class Time
     public static float unscaledTime { get; set; }
     public static float unscaledDeltaTime { get; set; }
     public static float realtimeSinceStartup { get; set; }
-    public static float fixedTime => time;
-    public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float timeScale { get; set; } = 1f;
-    public static int frameCount { get; private set; }
 
     internal static void Advance(float dt)
     {
         unscaledDeltaTime = dt;
-        deltaTime = dt * timeScale;
+        deltaTime = dt;
         time += deltaTime;
         unscaledTime += dt;
         realtimeSinceStartup += dt;
-        frameCount++;
     }
 }
 
 public static partial class Input
 {
-    static readonly HashSet<KeyCode> s_held = new(), s_down = new(), s_up = new();
+    static readonly HashSet<KeyCode> s_held = new(), s_down = new();
     public static Vector3 mousePosition { get; set; }
     public static Vector2 mouseScrollDelta { get; set; }
-    public static string inputString { get; set; } = "";
 
     public static bool GetKey(KeyCode key) => s_held.Contains(key);
     public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-    public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? mouseScrollDelta.y * 0.1f : 0f;
-    public static bool anyKey => s_held.Count > 0;
-    public static bool anyKeyDown => s_down.Count > 0;
 
     internal static void Set(KeyCode key, bool held)
     {
         if (held && s_held.Add(key)) s_down.Add(key);
-        else if (!held && s_held.Remove(key)) s_up.Add(key);
+        else if (!held) s_held.Remove(key);
     }
-    internal static void EndFrame() { s_down.Clear(); s_up.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
+    internal static void EndFrame() { s_down.Clear(); mouseScrollDelta = Vector2.zero; }
     internal static void Clear() { EndFrame(); s_held.Clear(); mousePosition = Vector3.zero; }
 }
 
@@ -59,7 +47,6 @@ public static partial class EngineHost
     public static void SetMouseButton(int button, bool held) => Input.Set(KeyCode.Mouse0 + button, held);
     public static void SetMousePosition(Vector3 position) => Input.mousePosition = position;
     public static void SetScroll(float delta) => Input.mouseScrollDelta = new Vector2(0f, delta);
-    public static void SetInputString(string text) => Input.inputString = text ?? "";
 }
 
 public enum KeyCode
@@ -79,18 +66,5 @@ public enum KeyCode
 
 public static partial class Debug
 {
-    public static void Log(object message) => System.Console.WriteLine(message);
-    public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-    public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
     public static void LogException(Exception exception) => System.Console.Error.WriteLine(exception);
-}
-
-public static partial class Application
-{
-    public static bool isPlaying => true;
-    public static bool isBatchMode => true;
-    public static string version => "1.0";
-    public static string dataPath => AppContext.BaseDirectory;
-    public static string persistentDataPath => AppContext.BaseDirectory;
-    public static void Quit() { }
 }

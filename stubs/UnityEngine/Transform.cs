@@ -42,7 +42,6 @@ public partial class Transform : Component, IEnumerable
         set => localRotation = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
     }
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => m_parent is null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
     public Vector3 right => rotation * Vector3.right;
@@ -60,13 +59,7 @@ public partial class Transform : Component, IEnumerable
         return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
     }
     static float Div(float a, float b) => b == 0f ? 0f : a / b;
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-    public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-    public void Translate(Vector3 d) => localPosition += localRotation * d;
-    public void Rotate(Vector3 euler) => localRotation *= Quaternion.Euler(euler);
     public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
     public void LookAt(Transform target) => LookAt(target.position);
 
@@ -94,15 +87,12 @@ public partial class Transform : Component, IEnumerable
         m_parent.m_children.Remove(this);
         m_parent.m_children.Insert(System.Math.Clamp(index, 0, m_parent.m_children.Count), this);
     }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void DetachChildren() { foreach (Transform c in m_children.ToArray()) c.SetParent(null); }
 }
 
 public partial class RectTransform : Transform
 {
     public enum Axis { Horizontal, Vertical }
-    public enum Edge { Left, Right, Top, Bottom }
     public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
     public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
     public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
@@ -112,7 +102,6 @@ public partial class RectTransform : Transform
         get => new Vector2(localPosition.x, localPosition.y);
         set => localPosition = new Vector3(value.x, value.y, localPosition.z);
     }
-    public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
     public Vector2 offsetMin
     {
         get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -139,7 +128,6 @@ public partial class RectTransform : Transform
         if (axis == Axis.Horizontal) s.x = size - p.x; else s.y = size - p.y;
         sizeDelta = s;
     }
-    public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size) => SetSizeWithCurrentAnchors(edge <= Edge.Right ? Axis.Horizontal : Axis.Vertical, size);
     public void GetWorldCorners(Vector3[] corners)
     {
         Rect r = rect;

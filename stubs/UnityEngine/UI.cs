@@ -12,7 +12,6 @@ namespace UnityEngine.EventSystems
     public interface IEventSystemHandler { }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 
     public partial class BaseEventData
     {
@@ -30,8 +29,6 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public int clickCount { get; set; } = 1;
-        public GameObject pointerPress { get; set; }
     }
 
     public partial class EventSystem : UIBehaviour
@@ -73,7 +70,6 @@ namespace UnityEngine.UI
     }
     public partial class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
     public partial class Image : MaskableGraphic
     {
@@ -81,18 +77,11 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
         public Type type { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
-    public partial class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
-    }
+
     public partial class Text : MaskableGraphic
     {
         public virtual string text { get; set; } = "";
-        public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public TextAnchor alignment { get; set; }
     }
 
     public partial class Selectable : UIBehaviour
@@ -113,15 +102,6 @@ namespace UnityEngine.UI
         }
     }
 
-    public partial class Toggle : Selectable, IPointerClickHandler
-    {
-        public partial class ToggleEvent : UnityEvent<bool> { }
-        public ToggleEvent onValueChanged { get; set; } = new();
-        bool m_isOn;
-        public bool isOn { get => m_isOn; set { if (m_isOn == value) return; m_isOn = value; onValueChanged.Invoke(value); } }
-        public void SetIsOnWithoutNotify(bool value) => m_isOn = value;
-        public virtual void OnPointerClick(PointerEventData eventData) { if (IsActive() && IsInteractable()) isOn = !isOn; }
-    }
 
     public partial class Scrollbar : Selectable
     {
@@ -131,7 +111,6 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
         public float size { get; set; } = 0.2f;
-        public int numberOfSteps { get; set; }
         float m_value;
         public float value
         {
@@ -141,32 +120,12 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(float input) => m_value = Mathf.Clamp01(input);
     }
 
-    public partial class ScrollRect : UIBehaviour
-    {
-        public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public float scrollSensitivity { get; set; } = 1f;
-        public Scrollbar verticalScrollbar { get; set; }
-        public float verticalNormalizedPosition { get; set; }
-    }
 
     public partial class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
     }
     public partial class RectMask2D : UIBehaviour { }
-    public partial class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
 
     public partial class CanvasScaler : UIBehaviour
     {
@@ -174,12 +133,6 @@ namespace UnityEngine.UI
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new(800f, 600f);
         public float matchWidthOrHeight { get; set; }
-        public float scaleFactor { get; set; } = 1f;
     }
     public partial class GraphicRaycaster : UIBehaviour { }
-}
-
-namespace UnityEngine
-{
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 }
