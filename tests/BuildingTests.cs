@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -11,39 +10,24 @@ using Object = UnityEngine.Object;
 
 namespace quadeto.Tests;
 
-public class BuildingTests : IDisposable
+public class BuildingTests : Fixture
 {
-    readonly List<GameObject> _objects = new();
-    readonly List<Action> _restore = new();
     readonly Player _player;
 
     public BuildingTests()
     {
-        Assert.NotNull(Host.Plugin);
         _player = Track(new GameObject("Player")).AddComponent<Player>();
         Player.m_localPlayer = _player;
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         EngineHost.SetKey(KeyCode.LeftControl, false);
-        for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
-        _objects.AddRange(EngineHost.LiveObjects.Where(g => g.name.EndsWith("(Clone)") && g.transform.parent == null));
-        for (int i = _objects.Count - 1; i >= 0; i--)
-            if (_objects[i]) Object.DestroyImmediate(_objects[i]);
-        Player.m_localPlayer = null;
+        base.Dispose();
         Host.Frame();
     }
 
-    GameObject Track(GameObject go) { _objects.Add(go); return go; }
-
-    void Set<T>(string section, string key, T value)
-    {
-        var entry = (ConfigEntry<T>)Host.Plugin.Config[new ConfigDefinition(section, key)];
-        T old = entry.Value;
-        _restore.Add(() => entry.Value = old);
-        entry.Value = value;
-    }
+    protected override bool Leftover(GameObject go) => go.name.EndsWith("(Clone)") && go.transform.parent == null;
 
     string LastMessage => _player.m_messages.LastOrDefault();
 
@@ -107,13 +91,6 @@ public class BuildingTests : IDisposable
     List<Piece> _roofs;
     Piece _farRoof, _roofWall;
     static readonly Quaternion Turn = Quaternion.Euler(0f, 180f, 0f);
-
-    ItemDrop Item(string name, string itemName)
-    {
-        ItemDrop drop = EngineHost.MakePrefab(Track(new GameObject(name))).AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = itemName, m_maxStackSize = 50 };
-        return drop;
-    }
 
     Piece RoofPrefab(string name, ItemDrop cost, params float[] snaps)
     {

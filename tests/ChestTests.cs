@@ -1,10 +1,8 @@
 // Issue 7: chests — wood chest size, list chests, sort buttons, quick stack, favourites, chest access.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -14,44 +12,25 @@ using Object = UnityEngine.Object;
 
 namespace quadeto.Tests;
 
-public class ChestTests : IDisposable
+public class ChestTests : Fixture
 {
     const string RowsKey = "quadeto.listchest.rows.v1", LeaseOwner = "quadeto.chest.leaseOwner", LeaseExpiry = "quadeto.chest.leaseExpiry";
-    readonly List<GameObject> _objects = new();
-    readonly List<(ConfigEntryBase entry, object value)> _saved = new();
     readonly Player _player;
     readonly InventoryGui _gui;
 
     public ChestTests()
     {
-        Assert.NotNull(Host.Plugin);
         Make("net").AddComponent<ZNet>();
         Make("hud").AddComponent<Hud>();
         _gui = Make("gui").AddComponent<InventoryGui>();
         Player.m_localPlayer = _player = Make("Player", typeof(ZNetView)).AddComponent<Player>();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        for (int i = _saved.Count - 1; i >= 0; i--) _saved[i].entry.BoxedValue = _saved[i].value;
-        for (int i = _objects.Count - 1; i >= 0; i--) Object.DestroyImmediate(_objects[i]);
-        Player.m_localPlayer = null;
+        base.Dispose();
         ChestAccess.Reset();
         foreach (KeyCode key in new[] { KeyCode.Period, KeyCode.F, KeyCode.LeftShift }) EngineHost.SetKey(key, false);
-    }
-
-    GameObject Make(string name, params Type[] types)
-    {
-        var go = new GameObject(name, types);
-        _objects.Add(go);
-        return go;
-    }
-
-    void Set(string section, string key, object value)
-    {
-        ConfigEntryBase entry = Host.Plugin.Config[section, key];
-        _saved.Add((entry, entry.BoxedValue));
-        entry.BoxedValue = value;
     }
 
     Container Chest(string name, float x = 1f, int w = 8, int h = 4)
@@ -83,22 +62,6 @@ public class ChestTests : IDisposable
         .Select(i => $"{i.m_shared.m_name}{(i.m_stack > 1 ? "*" + i.m_stack : "")}@{i.m_gridPos.x},{i.m_gridPos.y}"));
 
     static string Said => Player.m_localPlayer.m_messages.LastOrDefault();
-
-    static void Press(KeyCode key)
-    {
-        EngineHost.SetKey(key, true);
-        Host.Frame();
-        EngineHost.SetKey(key, false);
-    }
-
-    static string Log(Action action)
-    {
-        TextWriter console = System.Console.Out, log = new StringWriter();
-        System.Console.SetOut(log);
-        try { action(); }
-        finally { System.Console.SetOut(console); }
-        return log.ToString();
-    }
 
     static ZDO Zdo(Container chest) => chest.GetComponent<ZNetView>().GetZDO();
 
@@ -144,7 +107,7 @@ public class ChestTests : IDisposable
         Assert.False(ExpandableChestStorage.UsesList(chest));
 
         Zdo(chest).SetOwner(424242);
-        string log = Log(() =>
+        string log = Host.Log(() =>
         {
             Set("Inventory", "ListChestTypes", "wood,chestnut");
             Host.Frame();
@@ -256,7 +219,7 @@ public class ChestTests : IDisposable
         Fill(mine, "Wood*5@0,0 Stone*30@2,1", 50);
         Fill(mine, "Axe@4,1", 1, true);
         Fill(mine, "Resin*10@3,2").m_customData["quadeto.favorite"] = "true";
-        Press(KeyCode.Period);
+        Host.Press(KeyCode.Period);
         Assert.Equal((50, 21), (a.GetInventory().CountItems("Stone"), b.GetInventory().CountItems("Stone")));
         Assert.Equal("Wood*5@0,0 Axe@4,1 Resin*10@3,2", Layout(mine));
         Assert.Equal("Items were sent to nearby chests.", Said);
@@ -265,13 +228,13 @@ public class ChestTests : IDisposable
         Assert.Equal(new Vector3[] { new(3f, 0.75f, 0f), new(6f, 0.75f, 0f) }, effects.Select(e => e.transform.position).OrderBy(p => p.x));
 
         Fill(mine, "Flint*3@5,2");
-        Press(KeyCode.Period);
+        Host.Press(KeyCode.Period);
         Assert.Equal("No matching chest space was found within 25 m.", Said);
 
         Fill(mine, "Stone*5@6,2", 50);
         a.SetInUse(true);
         b.SetInUse(true);
-        Press(KeyCode.Period);
+        Host.Press(KeyCode.Period);
         Assert.Equal("Chest in use.", Said);
         Assert.Equal(5, mine.CountItems("Stone"));
     }
@@ -287,17 +250,17 @@ public class ChestTests : IDisposable
         InventoryGrid grid = _gui.m_playerGrid;
         Transform Star() => grid.GetElement(2, 1).transform.Find("quadeto_favorite");
         grid.m_hovered = grid.GetElement(2, 1);
-        Press(KeyCode.F);
+        Host.Press(KeyCode.F);
         Host.Frame();
         Assert.Equal("Favorited: Stone", Said);
         Assert.True(Star().gameObject.activeSelf);
         Assert.Equal("★", Star().GetComponent<TMP_Text>().text);
-        Press(KeyCode.F);
+        Host.Press(KeyCode.F);
         Host.Frame();
         Assert.Equal("Removed from favorites: Stone", Said);
         Assert.False(Star().gameObject.activeSelf);
         grid.m_hovered = grid.GetElement(4, 1);
-        Press(KeyCode.F);
+        Host.Press(KeyCode.F);
         Assert.Equal("Equippable items are always protected from quick stack.", Said);
     }
 
@@ -380,14 +343,14 @@ public class ChestTests : IDisposable
         Assert.Contains((client.m_uid, zdo.m_uid), server.m_zdoMan.m_forceSent);
         Assert.Equal((client.m_uid, 0L), (zdo.GetOwner(), zdo.GetLong(LeaseOwner)));
 
-        string log = Log(() => Begin(200f));
+        string log = Host.Log(() => Begin(200f));
         Assert.Equal((0, 0), (result.ok.Count, result.inUse.Count));
         Assert.Contains("Chest access rejected", log);
         Assert.Equal(server.m_uid, zdo.GetOwner());
 
         int asked = 0;
         chest.GetComponent<ZNetView>().Register<ZPackage>("quadeto_RequestChestAccess", (_, _) => asked++);
-        log = Log(() =>
+        log = Host.Log(() =>
         {
             Begin(10f);
             for (int i = 0; i < 2; i++) { Host.Frame(1, 0.8f); ZNet.DeliverAll(); }

@@ -1,6 +1,5 @@
 // Issue 8: building and crafting with resources from nearby chests (CraftFromContainers, RequirementResourcePull), through the loaded plug-in.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -10,13 +9,11 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace quadeto.Tests;
 
-public class CraftTests : IDisposable
+public class CraftTests : Fixture
 {
-    readonly List<GameObject> _objects = new();
     readonly ZNet _net;
     readonly Player _player;
     readonly ItemDrop _wood, _stone;
@@ -24,7 +21,6 @@ public class CraftTests : IDisposable
 
     public CraftTests()
     {
-        Assert.NotNull(Host.Plugin);
         _net = Track(ZNet.Create(true, 1L).gameObject).GetComponent<ZNet>();
         _player = Track(new GameObject("Player", typeof(ZNetView))).AddComponent<Player>();
         Player.m_localPlayer = _player;
@@ -32,27 +28,16 @@ public class CraftTests : IDisposable
         _stone = Item("Stone");
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         EngineHost.SetMouseButton(0, false);
         EngineHost.SetKey(KeyCode.LeftControl, false);
-        _objects.AddRange(EngineHost.LiveObjects.Where(g => g.name == "piece_wall(Clone)"));
-        for (int i = _objects.Count - 1; i >= 0; i--)
-            if (_objects[i]) Object.DestroyImmediate(_objects[i]);
-        Player.m_localPlayer = null;
+        base.Dispose();
         InventoryGui.instance = null;
         Host.Frame();
     }
 
-    GameObject Track(GameObject go) { _objects.Add(go); return go; }
-
-    ItemDrop Item(string name)
-    {
-        GameObject go = EngineHost.MakePrefab(Track(new GameObject(name)));
-        ItemDrop drop = go.AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_maxStackSize = 50 };
-        return drop;
-    }
+    protected override bool Leftover(GameObject go) => go.name == "piece_wall(Clone)";
 
     static void Give(Inventory inventory, ItemDrop drop, int amount)
     {
@@ -105,8 +90,6 @@ public class CraftTests : IDisposable
     }
 
     void Craft(InventoryGui gui) => Traverse.Create(gui).Method("DoCrafting", _player).GetValue();
-
-    static ConfigEntry<T> Entry<T>(string key) => (ConfigEntry<T>)Host.Plugin.Config[new ConfigDefinition("Crafting", key)];
 
     [Fact]
     public void BuildTakesTheShortfallFromANearbyChest()
@@ -191,8 +174,8 @@ public class CraftTests : IDisposable
         Assert.True(_player.HaveRequirements(recipe, discover: false, 1, 1));
         Assert.False(_player.HaveRequirements(recipe, discover: true, 1, 1));
         Assert.False(_player.HaveRequirements(piece, Player.RequirementMode.IsKnown));
-        ConfigEntry<bool> enabled = Entry<bool>("UseNearbyChestResources");
-        ConfigEntry<float> radius = Entry<float>("NearbyChestRadius");
+        ConfigEntry<bool> enabled = Host.Entry<bool>("Crafting", "UseNearbyChestResources");
+        ConfigEntry<float> radius = Host.Entry<float>("Crafting", "NearbyChestRadius");
         try
         {
             radius.Value = 4f;

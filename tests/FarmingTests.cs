@@ -1,9 +1,7 @@
 // Issue 10: farming and pickup (auto-plant, berry bushes, biomes, harvest, pickup range and blacklist) through the loaded plug-in.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -13,53 +11,35 @@ using Object = UnityEngine.Object;
 
 namespace quadeto.Tests;
 
-public class FarmingTests : IDisposable
+public class FarmingTests : Fixture
 {
     readonly HashSet<GameObject> _before;
-    readonly List<Action> _restore = new();
     readonly Player _player;
     readonly ItemDrop _seeds, _carrot;
     const string Sapling = "sapling_carrot";
 
     public FarmingTests()
     {
-        _ = Host.Plugin;
         _before = EngineHost.LiveObjects.ToHashSet();
         ZNet.Create(true, 1L);
         Player.m_localPlayer = _player = NewPlayer();
         _player.m_eye = new GameObject("eye").transform;
         _player.m_eye.rotation = Quaternion.LookRotation(Vector3.down, Vector3.forward);
-        _seeds = Item("CarrotSeeds", "CarrotSeeds");
-        _carrot = Item("Carrot", "Carrot");
+        _seeds = Item("CarrotSeeds", "CarrotSeeds", 100);
+        _carrot = Item("Carrot", "Carrot", 100);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         foreach (KeyCode key in new[] { KeyCode.LeftShift, KeyCode.F8, KeyCode.Escape }) EngineHost.SetKey(key, false);
-        for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
-        foreach (GameObject go in EngineHost.LiveObjects.Where(g => !_before.Contains(g)).ToArray())
-            if (go) Object.DestroyImmediate(go);
-        Player.m_localPlayer = null;
+        base.Dispose();
         ObjectDB.instance = null;
         Hud.instance = null;
     }
 
-    void Set<T>(string section, string key, T value)
-    {
-        var entry = (ConfigEntry<T>)Host.Plugin.Config[new ConfigDefinition(section, key)];
-        T old = entry.Value;
-        _restore.Add(() => entry.Value = old);
-        entry.Value = value;
-    }
+    protected override bool Leftover(GameObject go) => !_before.Contains(go);
 
     static Player NewPlayer() => new GameObject("Player", typeof(ZNetView)).AddComponent<Player>();
-
-    static ItemDrop Item(string prefab, string name)
-    {
-        ItemDrop drop = EngineHost.MakePrefab(new GameObject(prefab)).AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_maxStackSize = 100 };
-        return drop;
-    }
 
     void Give(ItemDrop drop, int amount)
     {
@@ -191,7 +171,7 @@ public class FarmingTests : IDisposable
         ObjectDB db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
         db.m_items.Add(cultivator);
 
-        ItemDrop raspberry = Item("Raspberry", "$item_raspberries"), blueberries = Item("Blueberries", "$item_blueberries");
+        ItemDrop raspberry = Item("Raspberry", "$item_raspberries", 100), blueberries = Item("Blueberries", "$item_blueberries", 100);
         GameObject sceneObject = new GameObject("ZNetScene");
         sceneObject.SetActive(false);
         ZNetScene scene = sceneObject.AddComponent<ZNetScene>();
@@ -203,12 +183,9 @@ public class FarmingTests : IDisposable
             (pickable.m_itemPrefab, pickable.m_respawnTimeMinutes) = (fruit.gameObject, 300f);
         }
         scene.m_prefabs.AddRange(new[] { raspberry.gameObject, blueberries.gameObject });
-        TextWriter console = System.Console.Out;
-        var log = new StringWriter();
-        System.Console.SetOut(log);
-        try { sceneObject.SetActive(true); } finally { System.Console.SetOut(console); }
+        string log = Host.Log(() => sceneObject.SetActive(true));
 
-        Assert.Contains("Plantable berry bushes registered: RaspberryBush, BlueberryBush", log.ToString());
+        Assert.Contains("Plantable berry bushes registered: RaspberryBush, BlueberryBush", log);
         var pieces = new[] { ("RaspberryBush", raspberry), ("BlueberryBush", blueberries) }.Select(b =>
         {
             Piece piece = scene.GetPrefab("quadeto_plant_" + b.Item1).GetComponent<Piece>();
@@ -287,7 +264,7 @@ public class FarmingTests : IDisposable
     public void AutoPickupRangeIsMultipliedForTheLocalPlayerOnly()
     {
         Set("Items", "AutoPickupRangeMultiplier", 2f);
-        ItemDrop stone = Item("Stone", "Stone"), near = Drop(stone, 3f);
+        ItemDrop stone = Item("Stone", "Stone", 100), near = Drop(stone, 3f);
         Host.Frame();
         Assert.False(near);
         Assert.Equal((1, 2f), (_player.GetInventory().CountItems("Stone"), _player.m_autoPickupRange));
@@ -308,7 +285,6 @@ public class FarmingTests : IDisposable
 
     static void Click(string name) => Rows().First(r => RowName(r) == name).GetComponent<Button>().onClick.Invoke();
 
-    static void Press(KeyCode key) { EngineHost.SetKey(key, true); Host.Frame(); EngineHost.SetKey(key, false); }
 
     [Fact]
     public void PickupBlacklistMenuMarksItemsTheLocalPlayerLeaves()
@@ -322,7 +298,7 @@ public class FarmingTests : IDisposable
         for (int i = 0; i < 34; i++) names["Item" + i] = "Zz " + i;
         foreach (var kv in names) db.m_items.Add(Item(kv.Key, kv.Value).gameObject);
 
-        Press(KeyCode.F8);
+        Host.Press(KeyCode.F8);
         Assert.True(PickupBlacklistMenu.IsOpen && GameObject.Find("quadeto.PickupBlacklist") && TextInput.IsVisible());
         Assert.False((bool)EngineHost.Call(_player, "TakeInput"));
         Assert.Equal(CursorLockMode.None, ZCursor.LockState);
@@ -338,7 +314,7 @@ public class FarmingTests : IDisposable
         Menu<TMP_InputField>("_search").text = "item33";
         Assert.Equal(new[] { "Zz 33" }, Rows().Select(RowName));
 
-        Press(KeyCode.Escape);
+        Host.Press(KeyCode.Escape);
         Assert.False(PickupBlacklistMenu.IsOpen || global::Menu.IsVisible());
         Assert.True((bool)EngineHost.Call(_player, "TakeInput"));
 
@@ -346,11 +322,11 @@ public class FarmingTests : IDisposable
         Host.Frame();
         Assert.Equal((true, true, false, 1), ((bool)drops[0], (bool)drops[1], (bool)drops[2], _player.GetInventory().CountItems("Resina")));
 
-        Press(KeyCode.F8);
+        Host.Press(KeyCode.F8);
         Assert.True(PickupBlacklistMenu.IsOpen);
-        Press(KeyCode.F8);
+        Host.Press(KeyCode.F8);
         Assert.False(PickupBlacklistMenu.IsOpen);
-        Press(KeyCode.F8);
+        Host.Press(KeyCode.F8);
         Object.DestroyImmediate(ZNet.instance.gameObject);
         Assert.False(PickupBlacklistMenu.IsOpen);
 

@@ -19,9 +19,9 @@ public class NetworkTests : IDisposable
     static readonly List<Object> Made = new();
     static readonly List<ZNet> Nets = new();
     static Player player;
-    static ConfigEntry<bool> Enabled => Entry<bool>("Networking", "Enabled");
-    static ConfigEntry<int> Queue => Entry<int>("Networking", "QueueSizeKilobytes");
-    static ConfigEntry<int> Rate => Entry<int>("Networking", "UpdateRatePercent");
+    static ConfigEntry<bool> Enabled => Host.Entry<bool>("Networking", "Enabled");
+    static ConfigEntry<int> Queue => Host.Entry<int>("Networking", "QueueSizeKilobytes");
+    static ConfigEntry<int> Rate => Host.Entry<int>("Networking", "UpdateRatePercent");
 
     static NetworkTests() => _ = Host.Plugin;
 
@@ -50,18 +50,9 @@ public class NetworkTests : IDisposable
     static ZNetPeer Pair(out ZNet s, out ZNet c) => ZNet.Connect(s = Net(true, 1), c = Net(false, 2));
     static void Leave(ZNet n) { ZNet.Activate(n); Object.DestroyImmediate(n.gameObject); }
     static GameObject Keep(GameObject o) { Made.Add(o); return o; }
-    static ConfigEntry<T> Entry<T>(string section, string key) => (ConfigEntry<T>)Host.Plugin.Config[new ConfigDefinition(section, key)];
     static float WoodWeight() => ObjectDB.instance.m_items[0].GetComponent<ItemDrop>().m_itemData.m_shared.m_weight;
     static ItemDrop[] Drops() => ItemDrop.s_instances.Where(d => d.name == "Wood(Clone)").ToArray();
     static int[] Stacks() => Drops().Select(d => d.m_itemData.m_stack).ToArray();
-
-    static string Logged(Action action)
-    {
-        TextWriter old = System.Console.Out, w = new StringWriter();
-        System.Console.SetOut(w);
-        try { action(); } finally { System.Console.SetOut(old); }
-        return w.ToString();
-    }
 
     static ZPackage Pkg(params object[] values)
     {
@@ -89,7 +80,7 @@ public class NetworkTests : IDisposable
     static (string log, bool kicked) Handshake(ZPackage manifest)
     {
         ZNetPeer peer = Pair(out ZNet s, out ZNet c);
-        string log = Logged(() =>
+        string log = Host.Log(() =>
         {
             if (manifest != null) c.GetServerPeer().m_rpc.Invoke("quadeto_ModManifest", manifest);
             ZNet.DeliverAll();
@@ -134,13 +125,13 @@ public class NetworkTests : IDisposable
         Assert.Equal(5f, WoodWeight());
         ZNetPeer peer = null;
         ZNet c = null;
-        string log = Logged(() => { peer = Pair(out _, out c); ZNet.DeliverAll(); });
+        string log = Host.Log(() => { peer = Pair(out _, out c); ZNet.DeliverAll(); });
         Assert.Contains($"{Host.Plugin.Config.Keys.Count} configurações aplicadas e bloqueadas pelo servidor", log);
         peer.m_rpc.Invoke("quadeto_ConfigSync", Pkg(1, 1, "General", "WeightMultiplier", "1"));
         ZNet.DeliverAll();
         Assert.Equal((1f, 10f), (Plugin.WeightMultiplier.Value, WoodWeight()));
         Assert.Contains("WeightMultiplier = 0.5", File.ReadAllText(Host.ConfigPath));
-        log = Logged(() => Plugin.WeightMultiplier.Value = 0.3f);
+        log = Host.Log(() => Plugin.WeightMultiplier.Value = 0.3f);
         Assert.Equal(1f, Plugin.WeightMultiplier.Value);
         Assert.Contains("General.WeightMultiplier é controlada pelo servidor durante esta conexão.", log);
         Leave(c);
@@ -174,7 +165,7 @@ public class NetworkTests : IDisposable
         ZNetPeer peer = Pair(out _, out ZNet c);
         ZNet.DeliverAll();
         void Send(ZRpc rpc, params object[] v) { rpc.Invoke("quadeto_ConfigSync", Pkg(v)); ZNet.DeliverAll(); }
-        string log = Logged(() =>
+        string log = Host.Log(() =>
         {
             Send(peer.m_rpc, 2, 1, "General", "WeightMultiplier", "1");
             Send(peer.m_rpc, 1, 201, "General", "WeightMultiplier", "1");
@@ -246,7 +237,6 @@ public class NetworkTests : IDisposable
     static void Click(string label) => Texts().First(t => t.text == label).GetComponentInParent<UnityEngine.UI.Button>().onClick.Invoke();
     static void Amount(string text) => GameObject.Find("quadeto.AdminSpawnMenu").GetComponentsInChildren<TMP_InputField>().Last().text = text;
     static void Choose(string amount) { Click("Wood"); Amount(amount); Click("Spawn"); }
-    static void Press(KeyCode key) { EngineHost.SetKey(key, true); Host.Frame(); EngineHost.SetKey(key, false); }
     static ZNet HostSide() { ZNet s = Net(true, 1); s.m_localPlayer = player; ZNet.Activate(s); return s; }
 
     [Fact]
@@ -255,7 +245,7 @@ public class NetworkTests : IDisposable
         World();
         HostSide().m_adminList.Add(UserInfo.GetLocalUser().UserId);
         ZCursor.Visible = false;
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         Assert.True(AdminSpawnMenu.IsOpen && TextInput.IsVisible() && !player.TakeInput() && ZCursor.Visible);
         Assert.Equal(CursorLockMode.None, ZCursor.LockState);
         Choose("5");
@@ -269,11 +259,11 @@ public class NetworkTests : IDisposable
         World();
         FieldInfo dead = typeof(Character).GetField("m_dead", BindingFlags.Instance | BindingFlags.NonPublic);
         ZNet s = HostSide();
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         Assert.False(AdminSpawnMenu.IsOpen);
         Assert.Contains("You're not admin", player.m_messages);
         s.m_adminList.Add("local");
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         Click("Wood");
         foreach (string bad in new[] { "+5", "0", "1,000" })
         {
@@ -281,19 +271,19 @@ public class NetworkTests : IDisposable
             Texts().Single(t => t.text == "The amount must be a whole number above 0.").text = "";
         }
         Assert.Empty(Drops());
-        Press(KeyCode.Escape);
+        Host.Press(KeyCode.Escape);
         Assert.True(AdminSpawnMenu.IsOpen && !AdminSpawnMenu.HasQuantityPrompt);
-        Press(KeyCode.Escape);
+        Host.Press(KeyCode.Escape);
         Assert.False(AdminSpawnMenu.IsOpen || Menu.IsVisible());
-        Press(KeyCode.F7);
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         Assert.False(AdminSpawnMenu.IsOpen);
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         dead.SetValue(player, true);
         Host.Frame();
         Assert.False(AdminSpawnMenu.IsOpen);
         dead.SetValue(player, false);
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         Assert.True(AdminSpawnMenu.IsOpen);
         Leave(s);
         Assert.False(AdminSpawnMenu.IsOpen);
@@ -304,20 +294,20 @@ public class NetworkTests : IDisposable
     {
         World();
         ZNet c = Client(out ZNet s);
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         Host.Frame(2);
         Assert.False(AdminSpawnMenu.IsOpen);
         Assert.Contains("You're not admin", player.m_messages);
         s.m_adminList.Add("client");
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         Host.Frame(2);
         Assert.True(AdminSpawnMenu.IsOpen);
         Choose("5");
         Host.Frame(3);
         Assert.Equal(5, Stacks().Sum() + player.GetInventory().CountItems("Wood"));
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         s.enabled = false;
-        Press(KeyCode.F7);
+        Host.Press(KeyCode.F7);
         s.GetPeers()[0].m_rpc.Invoke("quadeto_AdminSpawnMenuAccessResult", 99, true);
         Host.Frame(31, 0.2f);
         Assert.Contains("Could not verify admin access. Try again.", player.m_messages);
@@ -370,7 +360,7 @@ public class NetworkTests : IDisposable
         try
         {
             Chainloader.PluginInfos["CW_Jesse.BetterNetworking"] = new PluginInfo();
-            log = Logged(() => Assert.Equal(2, Sent(true)));
+            log = Host.Log(() => Assert.Equal(2, Sent(true)));
         }
         finally { Chainloader.PluginInfos.Remove("CW_Jesse.BetterNetworking"); }
         Assert.Contains("Networking: quadeto tuning disabled because CW_Jesse.BetterNetworking is installed.", log);
@@ -390,7 +380,7 @@ public class NetworkTests : IDisposable
         try
         {
             ConfigFile cfg = Load("a.cfg", "[Networking]\nQueue Size = _48KB\nUpdate Rate = _75\n");
-            Assert.Contains("Networking: migrated", Logged(() => NetworkOptimization.Initialize(cfg, Plugin.Log)));
+            Assert.Contains("Networking: migrated", Host.Log(() => NetworkOptimization.Initialize(cfg, Plugin.Log)));
             Assert.Equal((48, 75), (Value(cfg, "QueueSizeKilobytes"), Value(cfg, "UpdateRatePercent")));
             string file = File.ReadAllText(cfg.ConfigFilePath);
             Assert.Contains("QueueSizeKilobytes = 48", file);

@@ -3,39 +3,21 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Object = UnityEngine.Object;
 using SharedData = ItemDrop.ItemData.SharedData;
 
 namespace quadeto.Tests;
 
-public class PlayerTests : IDisposable
+public class PlayerTests : Fixture
 {
-    readonly List<GameObject> _objects = new();
-    readonly List<Action> _restore = new();
-
-    public void Dispose()
+    public override void Dispose()
     {
-        for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
-        for (int i = _objects.Count - 1; i >= 0; i--)
-            if (_objects[i]) Object.DestroyImmediate(_objects[i]);
-        Player.m_localPlayer = null;
+        base.Dispose();
         ObjectDB.instance = null;
         Hud.instance = null;
-    }
-
-    GameObject Track(GameObject go) { _objects.Add(go); return go; }
-
-    void Set<T>(string section, string key, T value)
-    {
-        var entry = (ConfigEntry<T>)Host.Plugin.Config[new ConfigDefinition(section, key)];
-        T old = entry.Value;
-        _restore.Add(() => entry.Value = old);
-        entry.Value = value;
     }
 
     static T Field<T>(object target, string name) => Traverse.Create(target).Field<T>(name).Value;

@@ -1,8 +1,6 @@
 // Issue 6: processing machines, cooking and potions (Plugin.cs, ProductionTiming, OvenAndMeadSettings, WindmillPower), through the loaded plug-in.
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -10,45 +8,22 @@ using Object = UnityEngine.Object;
 
 namespace quadeto.Tests;
 
-public class ProcessingTests : IDisposable
+public class ProcessingTests : Fixture
 {
-    readonly List<Object> _objects = new();
-    readonly List<Action> _restore = new();
     readonly ItemDrop _coal, _ore, _bar;
 
     public ProcessingTests()
     {
-        _ = Host.Plugin;
-        _coal = Item("Coal");
-        _ore = Item("CopperOre");
-        _bar = Item("Copper");
+        _coal = Item("Coal", max: 100);
+        _ore = Item("CopperOre", max: 100);
+        _bar = Item("Copper", max: 100);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         EngineHost.SetKey(KeyCode.LeftShift, false);
-        foreach (Action restore in _restore) restore();
-        for (int i = _objects.Count - 1; i >= 0; i--)
-            if (_objects[i]) Object.DestroyImmediate(_objects[i]);
-        Player.m_localPlayer = null;
+        base.Dispose();
         ObjectDB.instance = null;
-    }
-
-    T Track<T>(T obj) where T : Object { _objects.Add(obj); return obj; }
-
-    void Set<T>(string section, string key, T value)
-    {
-        var entry = (ConfigEntry<T>)Host.Plugin.Config[new ConfigDefinition(section, key)];
-        T old = entry.Value;
-        _restore.Insert(0, () => entry.Value = old);
-        entry.Value = value;
-    }
-
-    ItemDrop Item(string name)
-    {
-        ItemDrop drop = EngineHost.MakePrefab(Track(new GameObject(name))).AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_maxStackSize = 100 };
-        return drop;
     }
 
     Player NewPlayer(params (ItemDrop drop, int amount)[] items)
@@ -255,7 +230,7 @@ public class ProcessingTests : IDisposable
         ObjectDB db = Track(new GameObject("ObjectDB")).AddComponent<ObjectDB>();
         var tonic = new SE_Stats { name = "SE_Hasty", m_ttl = 600f };
         var other = new SE_Stats { name = "SE_Other", m_ttl = 600f };
-        ItemDrop mead = Item("MeadHasty");
+        ItemDrop mead = Item("MeadHasty", max: 100);
         mead.m_itemData.m_shared.m_consumeStatusEffect = tonic;
         db.m_items.Add(mead.gameObject);
         Player player = NewPlayer();

@@ -1,9 +1,6 @@
 // Issue 12: sleep at any time, world time on the HUD, achievements flag (SleepAnyTime.cs, TimeDisplays.cs, AchievementSettings.cs), through the loaded plug-in.
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -11,40 +8,28 @@ using Object = UnityEngine.Object;
 
 namespace quadeto.Tests;
 
-public class SleepTimeTests : IDisposable
+public class SleepTimeTests : Fixture
 {
-    readonly List<GameObject> _objects = new();
-    readonly List<Action> _restore = new();
     const string Hint = "\nHold [<color=yellow>$KEY_Use</color>] for 3 seconds to sleep at any time.";
 
-    public void Dispose()
+    public override void Dispose()
     {
         try
         {
-            for (int i = _restore.Count - 1; i >= 0; i--) _restore[i]();
+            Undo();
         }
         finally
         {
             EngineHost.SetKey(KeyCode.E, false);
             if (ZNet.instance) ZNet.Activate(ZNet.instance);
-            for (int i = _objects.Count - 1; i >= 0; i--)
-                if (_objects[i]) Object.DestroyImmediate(_objects[i]);
-            Player.m_localPlayer = null;
+            Destroy();
             Hud.instance = null;
             MessageHud.instance = null;
             Host.Frame();
         }
     }
 
-    T Add<T>(string name) where T : Component { var go = new GameObject(name); _objects.Add(go); return go.AddComponent<T>(); }
-
-    void Set<T>(string section, string key, T value)
-    {
-        var entry = (ConfigEntry<T>)Host.Plugin.Config[new ConfigDefinition(section, key)];
-        T old = entry.Value;
-        _restore.Add(() => entry.Value = old);
-        entry.Value = value;
-    }
+    T Add<T>(string name) where T : Component => Make(name).AddComponent<T>();
 
     // A server with its clock past the wake-up cooldown, the world at day 5 with the given fraction, a message HUD,
     // and the local player looking at its own current bed.
@@ -223,19 +208,15 @@ public class SleepTimeTests : IDisposable
         Add<EnvMan>("EnvMan2");
         second.m_hoverName = null;
         Object.DestroyImmediate(second.m_rootObject.transform.Find("quadeto_WorldTime").gameObject);
-        TextWriter console = System.Console.Out;
-        var log = new StringWriter();
-        System.Console.SetOut(log);
-        try { Host.Frame(1, 5.1f); Host.Frame(100, 0.04f); }
-        finally { System.Console.SetOut(console); }
-        Assert.Equal(1, log.ToString().Split('\n').Count(l => l.Contains("World time display")));
+        string log = Host.Log(() => { Host.Frame(1, 5.1f); Host.Frame(100, 0.04f); });
+        Assert.Equal(1, log.Split('\n').Count(l => l.Contains("World time display")));
         Assert.Null(second.m_rootObject.transform.Find("quadeto_WorldTime"));
     }
 
     [Fact]
     public void ModdedFlagRaisedAndGameValueRestored()
     {
-        var entry = (ConfigEntry<bool>)Host.Plugin.Config[new ConfigDefinition("Achievements", "ReportModdedGame")];
+        var entry = Host.Entry<bool>("Achievements", "ReportModdedGame");
         Assert.True(entry.Value && Game.isModded);
         entry.Value = false;
         bool game = Game.isModded;

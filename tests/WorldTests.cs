@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -12,30 +11,24 @@ using ItemData = ItemDrop.ItemData;
 
 namespace quadeto.Tests;
 
-public class WorldTests : IDisposable
+public class WorldTests : Fixture
 {
-    readonly List<GameObject> _objects = new();
-    readonly List<(ConfigEntryBase entry, object value)> _saved = new();
     readonly List<ZNet> _nets = new();
     readonly List<ZDO> _zdos = new();
     readonly Player _player;
 
     public WorldTests()
     {
-        Assert.NotNull(Host.Plugin);
         _player = Make("Player").AddComponent<Player>();
         Player.m_localPlayer = _player;
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        for (int i = _saved.Count - 1; i >= 0; i--) _saved[i].entry.BoxedValue = _saved[i].value;
+        Undo();
         foreach (ZDO zdo in _zdos) ZDOMan.instance?.DestroyZDO(zdo);
         LeaveWorld();
-        _objects.AddRange(EngineHost.LiveObjects.Where(g => g.name.EndsWith("(Clone)")));
-        for (int i = _objects.Count - 1; i >= 0; i--)
-            if (_objects[i]) Object.DestroyImmediate(_objects[i]);
-        Player.m_localPlayer = null;
+        Destroy();
         ExplorationRadius.Reset();
         EngineHost.SetMousePosition(Vector3.zero);
     }
@@ -46,14 +39,7 @@ public class WorldTests : IDisposable
         _nets.Clear();
     }
 
-    GameObject Make(string name, params Type[] types) { _objects.Add(new GameObject(name, types)); return _objects[^1]; }
-
-    void Set(string section, string key, object value)
-    {
-        ConfigEntryBase entry = Host.Plugin.Config[section, key];
-        _saved.Add((entry, entry.BoxedValue));
-        entry.BoxedValue = value;
-    }
+    protected override bool Leftover(GameObject go) => go.name.EndsWith("(Clone)");
 
     ZNet Net(bool server, long uid) { _nets.Add(ZNet.Create(server, uid)); return _nets[^1]; }
 
