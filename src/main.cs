@@ -174,8 +174,6 @@ namespace quadeto
         {
             [HarmonyPrefix]
             private static void Prefix(Container __instance) { if (IsSelected(__instance)) __instance.m_height = Math.Max(__instance.m_height, Rows.Value); }
-            [HarmonyPostfix]
-            private static void Postfix(Container __instance) { EnsureRows(__instance); RestoreNativeIfPossible(__instance); }
         }
 
         [HarmonyPatch(typeof(Container), "Load")]

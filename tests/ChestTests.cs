@@ -33,10 +33,11 @@ public class ChestTests : Fixture
         foreach (KeyCode key in new[] { KeyCode.Period, KeyCode.F, KeyCode.LeftShift }) EngineHost.SetKey(key, false);
     }
 
-    Container Chest(string name, float x = 1f, int w = 8, int h = 4)
+    Container Chest(string name, float x = 1f, int w = 8, int h = 4, ZDO zdo = null)
     {
         GameObject go = Make(name, typeof(BoxCollider));
         go.SetActive(false);
+        if (zdo != null) go.AddComponent<ZNetView>().m_zdo = zdo;
         go.transform.position = new Vector3(x, 0f, 0f);
         var chest = go.AddComponent<Container>();
         (chest.m_width, chest.m_height) = (w, h);
@@ -88,6 +89,7 @@ public class ChestTests : Fixture
         Set("Inventory", "ListChestTypes", "wood");
         Container chest = Chest("piece_chest_wood(Clone)");
         Inventory inv = chest.GetInventory();
+        Host.Frame();
         Assert.Equal((1, 250, 250), (inv.GetWidth(), inv.GetHeight(), Zdo(chest).GetInt(RowsKey)));
 
         Saved(chest, 3, i => new[] { "Resin@1,0", "Wood@3,0", "Stone@0,1" }[i]);
@@ -115,6 +117,30 @@ public class ChestTests : Fixture
         Assert.Equal((8, 0), (inv.GetWidth(), Zdo(chest).GetInt(RowsKey)));
         Assert.Equal(new Vector2i(1, 1), inv.GetAllItems().Single(i => i.m_shared.m_name == "I9").m_gridPos);
         Assert.Contains("Unknown Inventory.ListChestTypes value: 'chestnut'.", log);
+    }
+
+    // The chest object is re-created on its saved ZDO while this peer owns it (the area loads again).
+    [Fact]
+    public void ListChestKeepsSavedItemsWhenRecreatedOnOwnedZdo()
+    {
+        Set("Inventory", "ListChestTypes", "wood");
+        Set("Inventory", "ListChestRows", 40);
+        Container chest = Chest("piece_chest_wood(Clone)");
+        Fill(chest.GetInventory(), "Feather*14@0,0 Leather*6@0,1");
+        Container Recreate()
+        {
+            ZDO zdo = Zdo(chest);
+            Object.DestroyImmediate(chest.gameObject);
+            chest = Chest("piece_chest_wood(Clone)", zdo: zdo);
+            Host.Frame(3);
+            return chest;
+        }
+        Assert.Equal(("Feather*14@0,0 Leather*6@0,1", 40), (Layout(Recreate().GetInventory()), Zdo(chest).GetInt(RowsKey)));
+
+        Saved(chest, 40, i => $"I{i}@0,{i}");
+        Set("Inventory", "ListChestTypes", "none");
+        Assert.Equal(Enumerable.Range(0, 40).Select(i => $"I{i}@0,{i}"), Layout(Recreate().GetInventory()).Split(' '));
+        Assert.Equal(40, Zdo(chest).GetInt(RowsKey));
     }
 
     [Fact]
