@@ -87,6 +87,7 @@ public sealed class Plugin : BaseUnityPlugin
     private Harmony? _harmony;
     private bool _serverConfigApplied;
     private bool _applyingSynchronizedConfig;
+    private bool _localSaveOnConfigSet = true;
     private readonly List<PortalDestination> _portalDestinations = new();
     private readonly Dictionary<Minimap.PinData, PortalDestination> _portalPins = new();
     private readonly Dictionary<ConfigDefinition, object> _localConfigValues = new();
@@ -607,13 +608,17 @@ public sealed class Plugin : BaseUnityPlugin
     }
 
     /// <summary>
-    /// Saving is suspended so server values never reach the local config file.
+    /// Saving stays suspended until RestoreLocalConfig, so server values and refused local edits
+    /// never reach the local config file.
     /// _applyingSynchronizedConfig stops OnConfigSettingChanged from reacting to these writes.
     /// </summary>
     private void ApplyServerConfig(Dictionary<ConfigDefinition, object> receivedValues)
     {
         _applyingSynchronizedConfig = true;
-        bool previousSaveOnConfigSet = Config.SaveOnConfigSet;
+        if (!_serverConfigApplied)
+        {
+            _localSaveOnConfigSet = Config.SaveOnConfigSet;
+        }
         Config.SaveOnConfigSet = false;
         try
         {
@@ -640,15 +645,14 @@ public sealed class Plugin : BaseUnityPlugin
         }
         finally
         {
-            Config.SaveOnConfigSet = previousSaveOnConfigSet;
             _applyingSynchronizedConfig = false;
         }
         Log.LogInfo($"{receivedValues.Count} configurações aplicadas e bloqueadas pelo servidor durante esta conexão.");
     }
 
     /// <summary>
-    /// Returns each key to its pre-sync local value, then re-applies item settings. It does nothing
-    /// if no server config was ever applied.
+    /// Returns each key to its pre-sync local value, then re-applies item settings, resumes saving
+    /// and saves the local values. It does nothing if no server config was ever applied.
     /// </summary>
     private void RestoreLocalConfig()
     {
@@ -657,7 +661,6 @@ public sealed class Plugin : BaseUnityPlugin
             return;
         }
         _applyingSynchronizedConfig = true;
-        bool previousSaveOnConfigSet = Config.SaveOnConfigSet;
         Config.SaveOnConfigSet = false;
         try
         {
@@ -675,9 +678,10 @@ public sealed class Plugin : BaseUnityPlugin
         }
         finally
         {
-            Config.SaveOnConfigSet = previousSaveOnConfigSet;
+            Config.SaveOnConfigSet = _localSaveOnConfigSet;
             _applyingSynchronizedConfig = false;
         }
+        Config.Save();
     }
 
     private void OnConfigSettingChanged(object? sender, SettingChangedEventArgs args)

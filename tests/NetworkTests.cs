@@ -123,11 +123,12 @@ public class NetworkTests : IDisposable
     {
         World();
         Assert.Equal(5f, WoodWeight());
+        string saved = File.ReadAllText(Host.ConfigPath);
         ZNetPeer peer = null;
         ZNet c = null;
         string log = Host.Log(() => { peer = Pair(out _, out c); ZNet.DeliverAll(); });
         Assert.Contains($"{Host.Plugin.Config.Keys.Count} configurações aplicadas e bloqueadas pelo servidor", log);
-        peer.m_rpc.Invoke("quadeto_ConfigSync", Pkg(1, 1, "General", "WeightMultiplier", "1"));
+        peer.m_rpc.Invoke("quadeto_ConfigSync", Pkg(1, 2, "General", "WeightMultiplier", "1", "Items", "StackSizeMultiplier", "4"));
         ZNet.DeliverAll();
         Assert.Equal((1f, 10f), (Plugin.WeightMultiplier.Value, WoodWeight()));
         Assert.Contains("WeightMultiplier = 0.5", File.ReadAllText(Host.ConfigPath));
@@ -136,6 +137,7 @@ public class NetworkTests : IDisposable
         Assert.Contains("General.WeightMultiplier é controlada pelo servidor durante esta conexão.", log);
         Leave(c);
         Assert.Equal((0.5f, 5f, false), (Plugin.WeightMultiplier.Value, WoodWeight(), Plugin.HasSynchronizedServerConfig));
+        Assert.Equal(saved, File.ReadAllText(Host.ConfigPath));
     }
 
     [Fact]
