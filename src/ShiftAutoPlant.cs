@@ -135,7 +135,7 @@ namespace quadeto
                     // Two plants must be further apart than the sum of their grow radii plus 0.1
                     // m, the same as the spacing rule used for the batch.
                     float required = batch.GrowRadius + existing.m_growRadius + 0.1f;
-                    if (delta.x * delta.x + delta.z * delta.z < required * required) return false;
+                    if (delta.x * delta.x + delta.z * delta.z < required * required - 0.001f) return false;
                 }
             }
             finally { Array.Clear(NearbyColliders, 0, count); }

@@ -118,6 +118,24 @@ public class FarmingTests : Fixture
         Assert.Equal((6, 76f, stamina), (_player.GetInventory().CountItems("CarrotSeeds"), tool.m_durability, _player.m_stamina));
     }
 
+    // A grid neighbour exactly one spacing (1.1 m) from a plant just placed is allowed despite float rounding.
+    [Fact]
+    public void ShiftClickPlantsEverySpotOneSpacingApart()
+    {
+        Set("Farming", "ShiftAutoPlant", true);
+        Heightmap row = Field();
+        for (int x = 0; x <= 10; x++) row.PaintCultivated(new Vector3(12f + x * 0.25f, 0f, 10f), 0.01f);
+        Give(_seeds, 30);
+        Cultivator();
+        Piece sapling = Seedling(Sapling);
+        sapling.GetComponent<Plant>().m_growRadius = 0.5f;
+        Aim(12f, 10f);
+        Assert.True(ShiftClick(sapling));
+        RunBatch();
+        Assert.Equal("Auto planting: 3 planted. No more valid spaces in this plot.", LastMessage);
+        Assert.Equal(new[] { (1200, 1000), (1310, 1000), (1420, 1000) }, Spots());
+    }
+
     [Fact]
     public void ShiftClickKeepsLimitsPlotAndSpacing()
     {
