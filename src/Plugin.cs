@@ -661,7 +661,6 @@ public sealed class Plugin : BaseUnityPlugin
             return;
         }
         _applyingSynchronizedConfig = true;
-        Config.SaveOnConfigSet = false;
         try
         {
             foreach (KeyValuePair<ConfigDefinition, object> pair in _localConfigValues)
@@ -692,12 +691,10 @@ public sealed class Plugin : BaseUnityPlugin
         }
 
         // While connected, a local edit to a server-controlled key is reverted to the server value
-        // at once, without saving.
+        // at once. Nothing is saved, since saving stays off while server values are applied.
         if (_serverConfigApplied && _serverConfigValues.TryGetValue(args.ChangedSetting.Definition, out object? serverValue))
         {
             _applyingSynchronizedConfig = true;
-            bool previousSaveOnConfigSet = Config.SaveOnConfigSet;
-            Config.SaveOnConfigSet = false;
             try
             {
                 args.ChangedSetting.BoxedValue = serverValue;
@@ -705,7 +702,6 @@ public sealed class Plugin : BaseUnityPlugin
             }
             finally
             {
-                Config.SaveOnConfigSet = previousSaveOnConfigSet;
                 _applyingSynchronizedConfig = false;
             }
             return;
