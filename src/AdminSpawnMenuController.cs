@@ -56,7 +56,7 @@ namespace quadeto
         private static bool CanOpen() => Hud.instance != null && !Console.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible() &&
                                         !InventoryGui.IsVisible() && !StoreGui.IsVisible() && !Minimap.IsOpen() && !Hud.IsPieceSelectionVisible() &&
                                         !UnifiedPopup.IsVisible() && (Chat.instance == null || !Chat.instance.HasFocus());
-        private static bool LocalHostIsAdmin() => ZNet.instance.IsAdmin(UserInfo.GetLocalUser().UserId.ToString());
+        internal static bool LocalHostIsAdmin() => ZNet.instance.IsAdmin(UserInfo.GetLocalUser().UserId.ToString());
         /// <summary>
         /// If Show throws, Close undoes any partial setup so IsOpen does not stay true.
         /// </summary>

@@ -326,7 +326,7 @@ internal static class ChestAccess
     // time.
     PreparedChests = eligible;
     try { operation.Complete(eligible, inUse); }
-    catch (Exception ex) { BepInEx.Logging.Logger.CreateLogSource("quadeto").LogError("Chest transfer failed: " + ex); }
+    catch (Exception ex) { Plugin.Log.LogError("Chest transfer failed: " + ex); }
     finally { PreparedChests = null; Release(operation); _operation = null; }
   }
 

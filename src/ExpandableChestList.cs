@@ -330,9 +330,9 @@ namespace quadeto
                     item => chestInventory.CountItems(item.m_shared.m_name, item.m_quality),
                     copy => chestInventory.AddItem(copy),
                     (item, amount) => playerInventory.RemoveItem(item, amount));
-                // When something could not be stored, the drag is shrunk to what was actually
-                // moved, or cleared when nothing of that item is left to carry. For example,
-                // dragging 50 with 20 remaining re-sets the drag to 30.
+                // Move returns the amount stored. When some was stored, the drag is shrunk to what
+                // is left of it, or cleared when nothing of that item is left to carry. For example,
+                // storing 20 of a 50 drag re-sets the drag to 30; storing none leaves the drag as is.
                 if (remaining > 0)
                 {
                     int left = original - remaining;

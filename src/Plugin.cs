@@ -49,7 +49,7 @@ public sealed class Plugin : BaseUnityPlugin
     internal static ConfigEntry<bool> RequireMatchingQuadetoVersion = null!;
     internal static bool HasSynchronizedServerConfig => Instance != null && Instance._serverConfigApplied;
 
-    internal static ManualLogSource Log => BepInEx.Logging.Logger.CreateLogSource(PluginName);
+    internal static ManualLogSource Log { get; } = BepInEx.Logging.Logger.CreateLogSource(PluginName);
 
     private sealed class PortalDestination
     {
@@ -92,6 +92,7 @@ public sealed class Plugin : BaseUnityPlugin
     private readonly Dictionary<Minimap.PinData, PortalDestination> _portalPins = new();
     private readonly Dictionary<ConfigDefinition, object> _localConfigValues = new();
     private readonly Dictionary<ConfigDefinition, object> _serverConfigValues = new();
+    private readonly HashSet<ZRpc> _validatedClients = new();
 
     private static bool PortalSelectionOpen =>
         Instance != null && Instance._portalPlayer != null && Instance._sourcePortal != null;
@@ -516,6 +517,32 @@ public sealed class Plugin : BaseUnityPlugin
     }
 
     /// <summary>
+    /// A quadeto client sends its manifest on connecting, before its peer info. A client whose
+    /// peer info arrives without a validated manifest lists no quadeto and is rejected.
+    /// </summary>
+    [HarmonyPatch(typeof(ZNet), "RPC_PeerInfo")]
+    private static class ModHandshakePeerInfoPatch
+    {
+        [HarmonyPrefix]
+        private static bool Prefix(ZNet __instance, ZRpc rpc)
+        {
+            if (Instance == null || !__instance.IsServer() || !RequireMatchingQuadetoVersion.Value ||
+                Instance._validatedClients.Remove(rpc))
+            {
+                return true;
+            }
+
+            ZNetPeer? peer = __instance.GetPeers().FirstOrDefault(candidate => candidate.m_rpc == rpc);
+            if (peer != null)
+            {
+                ValidateClientMods(new List<LoadedMod>(), out string? rejectionReason);
+                Instance.RejectClient(peer, rejectionReason!);
+            }
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Format: a count, then one guid, version and hash triple per mod. Only this plugin is listed,
     /// with an empty hash.
     /// </summary>
@@ -769,6 +796,7 @@ public sealed class Plugin : BaseUnityPlugin
             return;
         }
 
+        Instance._validatedClients.Add(rpc);
         Log.LogInfo($"Mods validados para '{peer.m_playerName}' ({clientMods.Count} plugin(s)).");
     }
 
@@ -963,6 +991,15 @@ public sealed class Plugin : BaseUnityPlugin
             if ((parts.Length != 3) || !int.TryParse(parts[2], out int amount) || (amount <= 0))
             {
                 __instance.AddString("Usage: spawn <prefab> <amount>");
+                return false;
+            }
+
+            // The host of an open session spawns directly after checking its own admin rights, as
+            // the spawn menu does; its command would reach the server patch with no connection.
+            if (ZNet.instance.IsServer())
+            {
+                if (AdminSpawnMenuController.LocalHostIsAdmin()) MaterializeAdminSpawn(parts[1], amount);
+                else __instance.AddString("Spawn denied: you are not listed in the server adminlist.");
                 return false;
             }
 

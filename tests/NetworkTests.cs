@@ -90,6 +90,21 @@ public class NetworkTests : IDisposable
         return (log, kicked);
     }
 
+    // A client without the mod: its peer info reaches the server with no manifest before it.
+    static bool VanillaKicked(out string log)
+    {
+        ZNet s = Net(true, 1);
+        (ZLocalSocket onServer, ZLocalSocket onClient) = ZLocalSocket.CreatePair("vanilla", "server");
+        var peer = new ZNetPeer(onServer, false);
+        s.GetPeers().Add(peer);
+        s.OnNewConnection(peer);
+        new ZRpc(onClient).Invoke("PeerInfo", Pkg("Vanilla"));
+        log = Host.Log(ZNet.DeliverAll);
+        bool kicked = !s.GetPeers().Contains(peer);
+        Clean();
+        return kicked;
+    }
+
     static void Expect(ZPackage manifest, string reason)
     {
         (string log, bool kicked) = Handshake(manifest);
@@ -114,8 +129,11 @@ public class NetworkTests : IDisposable
         Expect(Pkg(-1), "Manifesto de mods inválido.");
         Expect(Pkg(1001), "Manifesto de mods inválido.");
         Expect(Pkg(1, Plugin.PluginGuid.ToUpperInvariant(), "2.2.0", ""), null);
+        Assert.True(VanillaKicked(out string log));
+        Assert.Contains("Removendo imediatamente '<carregando>' (vanilla): O servidor exige quadeto 2.2.0. Instale ou atualize o mod para entrar.", log);
         Plugin.RequireMatchingQuadetoVersion.Value = false;
         Expect(Pkg(1, Plugin.PluginGuid, "2.1.0", ""), null);
+        Assert.False(VanillaKicked(out _));
     }
 
     [Fact]
@@ -218,7 +236,7 @@ public class NetworkTests : IDisposable
     }
 
     [Fact]
-    public void SpawnCommand_ServerChecksAdminAndPrefab_ClientChecksForm_SinglePlayerKeepsGameCommand()
+    public void SpawnCommand_ServerChecksAdminAndPrefab_ClientChecksForm_AdminHostSpawns_SinglePlayerKeepsGameCommand()
     {
         World();
         ZNet c = Client(out ZNet s);
@@ -230,6 +248,11 @@ public class NetworkTests : IDisposable
         foreach (string bad in new[] { "spawn Wood", "spawn Wood -1" })
             Assert.Equal(new[] { "Usage: spawn <prefab> <amount>" }, Command(c, bad));
         Assert.Equal(new[] { 3 }, Stacks());
+        s.m_localPlayer = player;
+        Assert.Equal(new[] { "Spawn denied: you are not listed in the server adminlist." }, Command(s, "spawn Wood 2"));
+        s.m_adminList.Add(UserInfo.GetLocalUser().UserId);
+        Assert.Equal(new[] { "Spawned Wood x2 in front of your character." }, Command(s, "spawn Wood 2"));
+        Assert.Equal(new[] { 2, 3 }, Stacks().OrderBy(x => x));
         ZNet solo = Net(true, 5);
         solo.m_localPlayer = player;
         Assert.Equal(new[] { "Spawning object Wood" }, Command(solo, "spawn Wood 2"));

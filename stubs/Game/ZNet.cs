@@ -1,7 +1,8 @@
 // Stand-in of the game's ZNet, ZNetPeer and UserInfo (plain, written from the plug-in's calls; not the game's code).
 // Host API, two sides in one process:
 //   ZNet s = ZNet.Create(true, 1001), c = ZNet.Create(false, 2002);  one GameObject and UID each (a plain AddComponent<ZNet>() is a lone host)
-//   ZNetPeer p = ZNet.Connect(s, c, "clientHost", "PlayerName");     in-memory socket pair; OnNewConnection(peer) runs on each side;
+//   ZNetPeer p = ZNet.Connect(s, c, "clientHost", "PlayerName");     in-memory socket pair; OnNewConnection(peer) runs on each side,
+//                                                                    then the client sends its "PeerInfo" (its player name);
 //                                                                    returns the server's peer of the client (set m_characterID/m_playerID)
 //   ZNet.CreatePair(out s, out c)                                     Create(true, 1) + Create(false, 2) + Connect
 //   ZRpc.Invoke, ZRoutedRpc.InvokeRoutedRPC and ZNetView.InvokeRPC(target, ...) queue a ZPackage for the other end (a call for
@@ -111,6 +112,14 @@ public partial class ZNet : MonoBehaviour
         peer.m_rpc.Register<string>("RemoteCommand", (rpc, command) => { if (m_isServer) InternalCommand(rpc, command); });
         peer.m_rpc.Register<string>("RemotePrint", (rpc, text) => Console.instance?.AddString(text));
         peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, data) => ZRoutedRpc.instance?.Route(data, rpc));
+        peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
+    {
+        ZNetPeer peer = m_peers.FirstOrDefault(p => p.m_rpc == rpc);
+        if (m_isServer && peer != null) peer.m_playerName = pkg.ReadString();
     }
 
     public void RemoteCommand(string command)
@@ -152,6 +161,9 @@ public partial class ZNet : MonoBehaviour
         client.m_peers.Add(serverPeer);
         Run(server, () => server.OnNewConnection(clientPeer));
         Run(client, () => client.OnNewConnection(serverPeer));
+        ZPackage info = new();
+        info.Write(playerName);
+        serverPeer.m_rpc.Invoke("PeerInfo", info);
         return clientPeer;
     }
 
