@@ -26,7 +26,7 @@ namespace quadeto
         private static TMP_Text _status;
         private static TMP_Text _pageText;
         private static TMP_InputField _search;
-        private static TMP_FontAsset _font;
+        internal static TMP_FontAsset _font;
         private static int _page;
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace quadeto
         /// Creates a centred, anchored Image rectangle; callers re-anchor it when they need
         /// stretching.
         /// </summary>
-        private static RectTransform Box(
+        internal static RectTransform Box(
             Transform parent, string name, Vector2 position,
             Vector2 size, Color color)
         {
@@ -332,7 +332,7 @@ namespace quadeto
             return r;
         }
 
-        private static TMP_Text Label(
+        internal static TMP_Text Label(
             Transform parent, string text, Vector2 position,
             Vector2 size, float fontSize)
         {
@@ -355,7 +355,7 @@ namespace quadeto
             return text2;
         }
 
-        private static RectTransform Button(
+        internal static RectTransform Button(
             Transform parent, string title, Vector2 position,
             Vector2 size, Action action)
         {
