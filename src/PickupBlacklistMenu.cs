@@ -37,7 +37,7 @@ namespace quadeto
         {
             get
             {
-                return (UnityEngine.Object)_root != (UnityEngine.Object)null && _root.activeSelf;
+                return _root != null && _root.activeSelf;
             }
         }
 
@@ -65,32 +65,32 @@ namespace quadeto
         /// </summary>
         private static void BuildMenu()
         {
-            if ((UnityEngine.Object)Hud.instance == (UnityEngine.Object)null
-                || (UnityEngine.Object)ObjectDB.instance == (UnityEngine.Object)null)
+            if (Hud.instance == null
+                || ObjectDB.instance == null)
             {
                 return;
             }
             Close();
             // Reuses the HUD hover-name font so the menu text matches the game's own.
-            _font = ((TMP_Text)Hud.instance.m_hoverName).font;
+            _font = Hud.instance.m_hoverName.font;
             Catalog.Clear();
-            foreach (GameObject item1 in ObjectDB.instance.m_items)
+            foreach (GameObject item in ObjectDB.instance.m_items)
             {
-                ItemDrop c = (UnityEngine.Object)item1 != (UnityEngine.Object)null
-                    ? item1.GetComponent<ItemDrop>() : null;
+                ItemDrop itemDrop = item != null
+                    ? item.GetComponent<ItemDrop>() : null;
                 // Items with no component or no shared data are skipped, so every catalog entry
                 // has a prefab name and a display name.
-                if ((object)c?.m_itemData?.m_shared != null)
+                if (itemDrop?.m_itemData?.m_shared != null)
                 {
                     Catalog.Add(new Entry
                     {
-                        Prefab = item1.name,
-                        Name = string.IsNullOrEmpty(c.m_itemData.m_shared.m_name)
-                            ? item1.name
-                            : Localization.instance.Localize(c.m_itemData.m_shared.m_name),
+                        Prefab = item.name,
+                        Name = string.IsNullOrEmpty(itemDrop.m_itemData.m_shared.m_name)
+                            ? item.name
+                            : Localization.instance.Localize(itemDrop.m_itemData.m_shared.m_name),
                         Icon = PickupCatalogSafety.SelectIcon(
-                            c.m_itemData.m_shared.m_icons,
-                            c.m_itemData.m_variant)
+                            itemDrop.m_itemData.m_shared.m_icons,
+                            itemDrop.m_itemData.m_variant)
                     });
                 }
             }
@@ -205,7 +205,7 @@ namespace quadeto
         /// </summary>
         private static void Refresh()
         {
-            if ((UnityEngine.Object)_root == (UnityEngine.Object)null)
+            if (_root == null)
             {
                 return;
             }
@@ -263,7 +263,7 @@ namespace quadeto
                 RectTransform icon = Box(button, "Icon", new Vector2(-123f, 0f),
                     new Vector2(30f, 30f), Color.white);
                 icon.GetComponent<Image>().sprite = entry.Icon;
-                if ((UnityEngine.Object)entry.Icon == (UnityEngine.Object)null)
+                if (entry.Icon == null)
                 {
                     icon.GetComponent<Image>().color = Color.clear;
                 }
@@ -291,15 +291,15 @@ namespace quadeto
         /// </summary>
         internal static void Close()
         {
-            if ((UnityEngine.Object)_root == (UnityEngine.Object)null)
+            if (_root == null)
             {
                 return;
             }
-            if ((UnityEngine.Object)_search != (UnityEngine.Object)null)
+            if (_search != null)
             {
                 _search.DeactivateInputField(false);
             }
-            if ((UnityEngine.Object)EventSystem.current != (UnityEngine.Object)null)
+            if (EventSystem.current != null)
             {
                 EventSystem.current.SetSelectedGameObject(null);
             }
@@ -338,21 +338,21 @@ namespace quadeto
         {
             GameObject go = new GameObject("Text",
                 typeof(RectTransform), typeof(TextMeshProUGUI));
-            TextMeshProUGUI text2 = go.GetComponent<TextMeshProUGUI>();
-            text2.rectTransform.SetParent(parent, false);
-            text2.rectTransform.anchorMin = text2.rectTransform.anchorMax =
+            TextMeshProUGUI label = go.GetComponent<TextMeshProUGUI>();
+            label.rectTransform.SetParent(parent, false);
+            label.rectTransform.anchorMin = label.rectTransform.anchorMax =
                 new Vector2(0.5f, 0.5f);
-            text2.rectTransform.anchoredPosition = position;
-            text2.rectTransform.sizeDelta = size;
-            text2.font = _font;
-            text2.fontSize = fontSize;
-            text2.text = text;
-            text2.color = Color.white;
-            text2.alignment = TextAlignmentOptions.Center;
-            text2.textWrappingMode = TextWrappingModes.NoWrap;
+            label.rectTransform.anchoredPosition = position;
+            label.rectTransform.sizeDelta = size;
+            label.font = _font;
+            label.fontSize = fontSize;
+            label.text = text;
+            label.color = Color.white;
+            label.alignment = TextAlignmentOptions.Center;
+            label.textWrappingMode = TextWrappingModes.NoWrap;
             // Labels never block clicks, so clicks on button text reach the button underneath.
-            text2.raycastTarget = false;
-            return text2;
+            label.raycastTarget = false;
+            return label;
         }
 
         internal static RectTransform Button(
