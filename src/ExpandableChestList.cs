@@ -93,17 +93,17 @@ namespace quadeto
 
         private static RectTransform Box(Transform parent, string name, Color color)
         {
-            var object_ = new GameObject(name, typeof(RectTransform), typeof(Image));
-            object_.transform.SetParent(parent, false);
-            object_.GetComponent<Image>().color = color;
-            return object_.GetComponent<RectTransform>();
+            var gameObject = new GameObject(name, typeof(RectTransform), typeof(Image));
+            gameObject.transform.SetParent(parent, false);
+            gameObject.GetComponent<Image>().color = color;
+            return gameObject.GetComponent<RectTransform>();
         }
 
         private static TMP_Text Label(Transform parent, string name, string value, int size)
         {
-            var object_ = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI));
-            object_.transform.SetParent(parent, false);
-            var text = object_.GetComponent<TextMeshProUGUI>();
+            var gameObject = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI));
+            gameObject.transform.SetParent(parent, false);
+            var text = gameObject.GetComponent<TextMeshProUGUI>();
             text.font = Hud.instance.m_hoverName.font;
             text.fontSize = size; text.text = value; text.color = Color.white; text.raycastTarget = false;
             text.overflowMode = TextOverflowModes.Ellipsis;
@@ -325,7 +325,7 @@ namespace quadeto
                 // The drag amount is clamped to the stack size, so a stale or larger value never
                 // moves more than the stack holds.
                 int original = Mathf.Clamp(DragAmount(gui), 0, dragging.m_stack);
-                int remaining = ResourcePullTransfer.Move(dragging, original,
+                int stored = ResourcePullTransfer.Move(dragging, original,
                     (item, amount) => { ItemDrop.ItemData copy = item.Clone(); copy.m_stack = amount; return copy; },
                     item => chestInventory.CountItems(item.m_shared.m_name, item.m_quality),
                     copy => chestInventory.AddItem(copy),
@@ -333,9 +333,9 @@ namespace quadeto
                 // Move returns the amount stored. When some was stored, the drag is shrunk to what
                 // is left of it, or cleared when nothing of that item is left to carry. For example,
                 // storing 20 of a 50 drag re-sets the drag to 30; storing none leaves the drag as is.
-                if (remaining > 0)
+                if (stored > 0)
                 {
-                    int left = original - remaining;
+                    int left = original - stored;
                     SetupDragItemMethod?.Invoke(gui, left > 0 && playerInventory.ContainsItem(dragging)
                         ? new object[] { dragging, playerInventory, left } : new object[] { null, null, 0 });
                 }

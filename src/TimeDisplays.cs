@@ -67,9 +67,9 @@ internal static class TimeDisplays
     private static void Create(Hud hud)
     {
         Reset();
-        var object_ = new GameObject("quadeto_WorldTime", typeof(RectTransform), typeof(TextMeshProUGUI));
-        object_.transform.SetParent(hud.m_rootObject.transform, false);
-        var text = _label = object_.GetComponent<TextMeshProUGUI>();
+        var gameObject = new GameObject("quadeto_WorldTime", typeof(RectTransform), typeof(TextMeshProUGUI));
+        gameObject.transform.SetParent(hud.m_rootObject.transform, false);
+        var text = _label = gameObject.GetComponent<TextMeshProUGUI>();
         text.font = hud.m_hoverName.font;
         text.fontSize = 20; text.color = Color.white; text.raycastTarget = false;
         text.alignment = TextAlignmentOptions.Center;
