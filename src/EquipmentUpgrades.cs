@@ -42,7 +42,7 @@ namespace quadeto
     internal static void Apply(ObjectDB db)
     {
       if (db?.m_items == null || ExtraLevels == null) return;
-      Dictionary<string, HashSet<string>> maxPieces = new Dictionary<string, HashSet<string>>();
+      Dictionary<string, HashSet<string>> extensionNames = new Dictionary<string, HashSet<string>>();
       HashSet<string> stationsWithStacks = new HashSet<string>();
       HashSet<PieceTable> countedTables = new HashSet<PieceTable>();
       foreach (GameObject item in db.m_items)
@@ -60,22 +60,22 @@ namespace quadeto
           if (extension?.m_craftingStation == null || piece == null || !piece.m_enabled) continue;
           string station = extension.m_craftingStation.m_name;
           if (extension.m_stack) stationsWithStacks.Add(station);
-          if (!maxPieces.TryGetValue(station, out HashSet<string> names))
+          if (!extensionNames.TryGetValue(station, out HashSet<string> names))
           {
-            maxPieces[station] = names = new HashSet<string>();
+            extensionNames[station] = names = new HashSet<string>();
           }
           names.Add(piece.m_name);
         }
       }
       StationMaxima.Clear();
-      foreach (KeyValuePair<string, HashSet<string>> entry in maxPieces)
+      foreach (KeyValuePair<string, HashSet<string>> entry in extensionNames)
       {
         // A station's maximum level is its base level 1 plus its distinct extension names. For
         // example, 4 extensions give a maximum of 5. Stations that have any stacking extension are
         // left out.
         if (!stationsWithStacks.Contains(entry.Key)) StationMaxima[entry.Key] = 1 + entry.Value.Count;
       }
-      HashSet<ItemDrop.ItemData.SharedData> docked = new HashSet<ItemDrop.ItemData.SharedData>();
+      HashSet<ItemDrop.ItemData.SharedData> extendable = new HashSet<ItemDrop.ItemData.SharedData>();
       foreach (Recipe recipe in db.m_recipes)
       {
         ItemDrop.ItemData.SharedData shared = recipe?.m_item?.m_itemData?.m_shared;
@@ -88,14 +88,14 @@ namespace quadeto
         // non-upgrader station receive extra levels.
         if (originalMax > 1 && next != null && !next.m_upgrader && StationMaxima.ContainsKey(next.m_name))
         {
-          docked.Add(shared);
+          extendable.Add(shared);
         }
       }
       foreach (KeyValuePair<ItemDrop.ItemData.SharedData, int> entry in OriginalLimits)
       {
         // Every recorded item is rewritten, so items that no longer qualify fall back to their
         // original limit.
-        entry.Key.m_maxQuality = docked.Contains(entry.Key) ? entry.Value + ExtraLevels.Value : entry.Value;
+        entry.Key.m_maxQuality = extendable.Contains(entry.Key) ? entry.Value + ExtraLevels.Value : entry.Value;
       }
     }
 

@@ -14,7 +14,7 @@ internal sealed class NetworkSettings
 	{
 		// Autosave is off while entries are bound and removed, so the file is written once at the
 		// end. The finally restores the flag even if a bind throws.
-		bool keepConfigOpen = config.SaveOnConfigSet;
+		bool saveOnConfigSet = config.SaveOnConfigSet;
 		config.SaveOnConfigSet = false;
 		try
 		{
@@ -41,8 +41,8 @@ internal sealed class NetworkSettings
 			ReadAndRemove(config, "Dedicated Server", "Player Limit");
 			ReadAndRemove(config, "Logging", "Log Level");
 		}
-		finally { config.SaveOnConfigSet = keepConfigOpen; }
-		if (keepConfigOpen) config.Save();
+		finally { config.SaveOnConfigSet = saveOnConfigSet; }
+		if (saveOnConfigSet) config.Save();
 	}
 
 	private string ReadAndRemove(ConfigFile config, string section, string key)

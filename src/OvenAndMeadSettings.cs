@@ -59,8 +59,8 @@ internal static class OvenAndMeadSettings
 
     private static bool IsCookingRack(CookingStation station)
     {
-        string item = Utils.GetPrefabName(station.gameObject);
-        return item == "piece_cookingstation" || item == "piece_cookingstation_iron";
+        string prefabName = Utils.GetPrefabName(station.gameObject);
+        return prefabName == "piece_cookingstation" || prefabName == "piece_cookingstation_iron";
     }
 
     internal sealed class CookingRuntime : MonoBehaviour
@@ -226,15 +226,15 @@ internal static class OvenAndMeadSettings
         {
             // The effect is found through the consumable item each time, and it is matched by name
             // hash, so only that potion's effect is lengthened.
-            StatusEffect base_status = ObjectDB.instance?.GetItemPrefab("MeadHasty")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_consumeStatusEffect;
-            if (ReferenceEquals(base_status, null) || __instance.NameHash() != base_status.NameHash()) return;
+            StatusEffect baseStatus = ObjectDB.instance?.GetItemPrefab("MeadHasty")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_consumeStatusEffect;
+            if (ReferenceEquals(baseStatus, null) || __instance.NameHash() != baseStatus.NameHash()) return;
             // The hash is only learned once the potion is first set up, so until then stamina
             // regen is never boosted.
-            _ratatoskEffectHash = base_status.NameHash();
+            _ratatoskEffectHash = baseStatus.NameHash();
             _ratatoskEffectKnown = true;
             // Duration is based on the item's own value, not on the instance's current value, so
             // running Setup twice never compounds: 600 at 1.5 gives 900.
-            __instance.m_ttl = base_status.m_ttl * RatatoskDuration.Value;
+            __instance.m_ttl = baseStatus.m_ttl * RatatoskDuration.Value;
         }
     }
 

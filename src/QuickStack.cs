@@ -59,13 +59,13 @@ namespace quadeto
         
         private static void ToggleHoveredFavorite()
         {
-            InventoryGui inventory = InventoryGui.instance;
-            if (inventory == null || !InventoryGui.IsVisible() || inventory.m_playerGrid == null || GetHoveredElementMethod == null) return;
+            InventoryGui gui = InventoryGui.instance;
+            if (gui == null || !InventoryGui.IsVisible() || gui.m_playerGrid == null || GetHoveredElementMethod == null) return;
 
-            InventoryElement element = GetHoveredElementMethod.Invoke(inventory.m_playerGrid, null) as InventoryElement;
+            InventoryElement element = GetHoveredElementMethod.Invoke(gui.m_playerGrid, null) as InventoryElement;
             if (element == null) return;
 
-            ItemDrop.ItemData item = inventory.m_playerGrid.GetInventory()?.GetItemAt(element.Position.x, element.Position.y);
+            ItemDrop.ItemData item = gui.m_playerGrid.GetInventory()?.GetItemAt(element.Position.x, element.Position.y);
             if (item == null) return;
 
             // Equippable items are protected anyway, so a favorite mark on them is dropped instead

@@ -105,13 +105,13 @@ namespace quadeto
             foreach (var member in orderedMembers)
             {
                 // Roof pieces the catalog cannot describe are left as they are.
-                if (!RoofPieceCatalog.TryDescribe(PrefabName(member), out string family, out string prefab))
+                if (!RoofPieceCatalog.TryDescribe(PrefabName(member), out string family, out string shape))
                     continue;
                 // Pieces already in the target family need no work and are not charged.
                 if (string.Equals(family, targetFamily, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                string replacementPrefab = RoofPieceCatalog.Equivalent(targetFamily, prefab);
+                string replacementPrefab = RoofPieceCatalog.Equivalent(targetFamily, shape);
                 var replacementObject    = replacementPrefab == null || ZNetScene.instance == null ? null :
                     ZNetScene.instance.GetPrefab(replacementPrefab);
                 var replacementPiece     = replacementObject != null ? replacementObject.GetComponent<Piece>() : null;
@@ -487,7 +487,7 @@ namespace quadeto
                 __result = false;
                 var hovered = FindAimedPiece(__instance);
                 if (hovered == null || !RoofPieceCatalog.TryDescribe(
-                    PrefabName(hovered), out string fromFamily, out _))
+                    PrefabName(hovered), out _, out _))
                 {
                     __instance.Message(MessageHud.MessageType.Center, "Mire em uma telha compatível.");
                     return false;
