@@ -98,7 +98,7 @@ namespace quadeto
                 Plugin.MaterializeAdminSpawn(prefab, amount); return true;
             }
             if (ZNet.instance.GetServerPeer()?.m_rpc == null) return false;
-            ZNet.instance.RemoteCommand($"quadeto_spawn {prefab} {amount}");
+            ZNet.instance.RemoteCommand($"{Plugin.AdminSpawnInternalCommand} {prefab} {amount}");
             return true;
         }
         internal static void Reset() { _pending = 0; _menuPlayer = null; _requestPlayer = null; if (AdminSpawnMenu.IsOpen) AdminSpawnMenu.Close(); }

@@ -24,7 +24,7 @@ public sealed class Plugin : BaseUnityPlugin
     private const string ModManifestRpc = "quadeto_ModManifest";
     private const string ModRejectedRpc = "quadeto_ModRejected";
     private const string ConfigSyncRpc = "quadeto_ConfigSync";
-    private const string AdminSpawnInternalCommand = "quadeto_spawn";
+    internal const string AdminSpawnInternalCommand = "quadeto_spawn";
     private const string AdminSpawnApprovedRpc = "quadeto_AdminSpawnApproved";
 
     private const float PortalRefreshInterval = 2f;
@@ -1019,7 +1019,7 @@ public sealed class Plugin : BaseUnityPlugin
         {
             // Only the internal spawn command is handled here. All other commands pass through to
             // the game.
-            if (string.IsNullOrWhiteSpace(command) || !command.StartsWith("quadeto_spawn ", StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrWhiteSpace(command) || !command.StartsWith(AdminSpawnInternalCommand + " ", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -1328,7 +1328,7 @@ public sealed class Plugin : BaseUnityPlugin
                 return;
             }
 
-            foreach (Minimap.PinData pin in Instance!._portalPins.Keys)
+            foreach (Minimap.PinData pin in Instance._portalPins.Keys)
             {
                 if (pin.m_iconElement == null)
                 {
