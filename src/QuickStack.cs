@@ -242,7 +242,7 @@ namespace quadeto
             {
                 if (!_missingChestEffectLogged)
                 {
-                    BepInEx.Logging.Logger.CreateLogSource("quadeto").LogWarning("Efeito vfx_Potion_health_medium não foi encontrado.");
+                    Plugin.Log.LogWarning("Efeito vfx_Potion_health_medium não foi encontrado.");
                     _missingChestEffectLogged = true;
                 }
                 return;
