@@ -129,9 +129,9 @@ namespace quadeto
                     }
                     // The piece is a full clone of the native bush, so a planted bush keeps the
                     // native picking and respawn behaviour.
-                    GameObject ghost = UnityEngine.Object.Instantiate(prefab, _prefabHolder.transform, false);
-                    ghost.name = name;
-                    Piece piece = ghost.GetComponent<Piece>() ?? ghost.AddComponent<Piece>();
+                    GameObject bush = UnityEngine.Object.Instantiate(prefab, _prefabHolder.transform, false);
+                    bush.name = name;
+                    Piece piece = bush.GetComponent<Piece>() ?? bush.AddComponent<Piece>();
                     piece.m_name = fruit.m_itemData.m_shared.m_name;
                     piece.m_description = "Plant a regrowing berry bush.";
                     piece.m_icon = PickupCatalogSafety.SelectIcon(fruit.m_itemData.m_shared.m_icons, fruit.m_itemData.m_variant);
@@ -154,9 +154,9 @@ namespace quadeto
                         }
                     };
                     piece.m_enabled = Enabled.Value;
-                    scene.m_prefabs.Add(ghost);
-                    namedPrefabs.Add(hash, ghost);
-                    table.m_pieces.Add(ghost);
+                    scene.m_prefabs.Add(bush);
+                    namedPrefabs.Add(hash, bush);
+                    table.m_pieces.Add(bush);
                     Pieces.Add(piece);
                     registered.Add(prefab.name);
                 }
